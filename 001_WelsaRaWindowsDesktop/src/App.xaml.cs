@@ -1,0 +1,10 @@
+namespace WelsaRa.WindowsDesktop
+{
+    public partial class App
+    {
+        public App()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace WelsaRa.Common.Enums
+{
+    public enum ReceiveType
+    {
+        /// <summary>
+        /// unknown is the default; none means explicitly nothing received.
+        /// </summary>
+        unknown,
+        none,
+        file,
+        link
+    }
+}
