@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using WelsaRa.Common.AWSAccess;
 using WelsaRa.Common.SDB;
-using WelsaRa.Common.SDB.CloudMetrics;
 
 namespace WelsaRa.Common
 {

@@ -6,10 +6,8 @@ namespace WelsaRa.Common
     /// Base for background jobs; any failure in StartWork comes out wrapped as a
     /// WorkPackageException.
     /// </summary>
-    public abstract class WorkPackage<T>
+    public abstract partial class WorkPackage<T>
     {
-        protected abstract T StartWork();
-
         public T DoWork()
         {
             try
@@ -21,6 +19,17 @@ namespace WelsaRa.Common
                 // The original exception stays available as the inner exception.
                 throw new WorkPackageException("Exception while doing Work: " + ex.Message, ex);
             }
+        }
+    }
+
+    /// <summary>
+    /// Thrown by DoWork when StartWork fails; the failure is the inner exception.
+    /// </summary>
+    public class WorkPackageException : Exception
+    {
+        public WorkPackageException(string message, Exception innerException)
+            : base(message, innerException)
+        {
         }
     }
 }

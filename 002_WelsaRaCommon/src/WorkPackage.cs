@@ -3,7 +3,7 @@ using WelsaRa.Common.Utilities;
 
 namespace WelsaRa.Common
 {
-    public abstract class WorkPackage<T>
+    public abstract partial class WorkPackage<T>
     {
         private DateTime AddedTime;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Amazon.SimpleDB.Model;
 using Amazon.SimpleDB;
-using Amazon.AWSSupport.SimpleDB;
 
 namespace WelsaRa.Common.SDB
 {
