@@ -584,6 +584,8 @@ namespace WelsaRa.Common.SDB
                 else
                 {
                     SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsLessThenRequest(GetFullShardedDomainName(shardName), propertyName, date, likeItem, false, consistentRead), DomainName);
+
+                    items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
                 }
             }
             else
