@@ -43,6 +43,13 @@ namespace WelsaRa.Tests
             Assert.Equal(new[] { 1, 2, 3 }, Facts(domain.GetAllItems()));
             Assert.Equal(3, domain.GetCount());
             Assert.Equal(2, domain.GetCount(new FactMetaDataItem { FactSetName = "alpha" }));
+
+            // An attribute with several values matches on any of them.
+            FactMetaDataItem second = Fact("gamma", 2, 2);
+            second.Name = domain.GetItemsMatching(new FactMetaDataItem { NumberOfFacts = 2 })[0].Name;
+            Assert.True(domain.AddToExistingItem(second));
+            Assert.Equal(new[] { 2 }, Facts(domain.GetItemsMatching(new FactMetaDataItem { FactSetName = "gamma" })));
+            Assert.Equal(new[] { 2 }, Facts(domain.GetItemsMatching(new FactMetaDataItem { FactSetName = "beta" })));
         }
 
         [Fact]
@@ -96,8 +103,9 @@ namespace WelsaRa.Tests
             Assert.Equal(new[] { 3, 3, 2 }, tokens.Select(t => domain.GetItemsMatchingWithToken(query, t, 3).Count));
             Assert.Equal(Enumerable.Range(1, 8).ToArray(), tokens.SelectMany(t => domain.GetItemsMatchingWithToken(query, t, 3)).Select(i => i.NumberOfFacts).OrderBy(n => n));
             Assert.Equal(8, domain.GetItemsMatchingIncr(query, null, false, 3).Count);
-            // Past the 100-item default page of a plain select.
             Assert.Equal(8, domain.GetItemsMatchingIncr(query).Count);
+            // A page that ends exactly at the last item gives no token for an empty page.
+            Assert.Equal(2, domain.GetNextTokens(query, 4).Count);
         }
 
         private class ShardedFacts : WelsaRaDomain<FactMetaDataItem>
