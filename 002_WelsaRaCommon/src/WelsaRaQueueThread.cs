@@ -56,9 +56,7 @@ namespace WelsaRa.Common
             : base(name, sleepTime)
         {
             this.Initialize(name);
-            // The base thread may wake before this is set; Run does nothing until then. The
-            // single-argument constructor never sets it, so Run stays idle for threads built that
-            // way.
+            // The base thread may wake before this is set; Run does nothing until then.
             m_constructed = true;
             this.Start();
         }
@@ -70,6 +68,7 @@ namespace WelsaRa.Common
             : base(name, 100)
         {
             this.Initialize(name);
+            m_constructed = true;
             this.Start();
         }
         #endregion

@@ -1,8 +1,7 @@
 using System;
 using WelsaRa.Common.AWSAccess;
-using WelsaRa.Common.Constants;
+using static WelsaRa.Common.Constants;
 using WelsaRa.Common.Enums;
-using WelsaRa.Common.Helper;
 
 namespace WelsaRa.Model
 {

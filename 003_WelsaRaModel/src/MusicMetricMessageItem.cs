@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using WelsaRa.Common.AWSAccess;
-using WelsaRa.Common.Constants;
+using static WelsaRa.Common.Constants;
 using WelsaRa.Common.Enums;
 
 namespace WelsaRa.Model

@@ -243,7 +243,7 @@ namespace WelsaRa.Playlist
 
                                     if (playlist == null)
                                     {
-                                        playlist = new iTunesPlaylistItem {PlaylistType = Common.Enums.PlaylistType.iTunes};
+                                        playlist = new iTunesPlaylistItem {PlaylistType = Common.Enums.PlaylistType.iTunesPlaylist};
                                     }
 
                                     if (attribute.Equals("Name"))
@@ -452,7 +452,7 @@ namespace WelsaRa.Playlist
 
                             if (itemTrack == null)
                             {
-                                itemTrack = new iTunesPlaylistTrackItem {ItemType = Common.Enums.FileItemType.iTunes};
+                                itemTrack = new iTunesPlaylistTrackItem {ItemType = Common.Enums.FileItemType.iTunesLibrary};
                             }
 
                             if (attribute.Equals("Name"))
