@@ -1,5 +1,4 @@
 using WelsaRa.Common;
-using WelsaRa.Queue.Items;
 using WelsaRa.Common.Utilities;
 using WelsaRa.Playlist;
 using WelsaRa.Common.Enums;

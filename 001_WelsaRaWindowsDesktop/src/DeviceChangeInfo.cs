@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 
 using WelsaRa.Common;
-using WelsaRa.Queue.Items;
 using WelsaRa.Common.Utilities;
 using WelsaRa.Playlist;
 using WelsaRa.Common.Enums;

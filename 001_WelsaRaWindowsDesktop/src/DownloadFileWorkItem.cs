@@ -54,17 +54,17 @@ namespace WelsaRa.WindowsDesktop
             ServerResponseItem responseItem = new ServerResponseItem();
 
             responseItem.TransactionID = DeviceControlItem.TransactionID;
-            responseItem.ServerResponseType = ServerResponseType.FromDownloadUpdate;
+            responseItem.ServerResponseType = ServerResponseType.downloadResponse;
             responseItem.FileSize = BytesDownloaded;
             responseItem.FilePath = DeviceControlItem.FilePath;
 
             if(BytesDownloaded == DeviceControlItem.DownloadSize)
             {
-                responseItem.DownloadStatus = DownloadStatus.DownloadComplete;
+                responseItem.DownloadStatus = DownloadStatus.complete;
             }
             else
             {
-                responseItem.DownloadStatus = DownloadStatus.DownloadComplete;
+                responseItem.DownloadStatus = DownloadStatus.complete;
             }
 
             return responseItem;

@@ -2,7 +2,6 @@ using System.Windows;
 
 using WelsaRa.Common;
 using WelsaRa.Common.Enums;
-using WelsaRa.Common.Encryption;
 using WelsaRa.Common.Utilities;
 
 namespace WelsaRa.WindowsDesktop

@@ -260,7 +260,7 @@ namespace WelsaRa.WindowsDesktop
             AuthenticationItem item = new AuthenticationItem();
             item.FacebookID = authInfo.FacebookID;
             item.AccessToken = authInfo.AccessToken;
-            item.ClientAuthenticationType = ClientAuthenticationType.PreAuthenticatedSubscriberNameCreation;
+            item.ClientAuthenticationType = ClientAuthenticationType.newUser;
             SetAuthenticationResponseQueue(item);
             ClearDeviceProfile();
             SendAuthenticationMessage(item);
@@ -272,7 +272,7 @@ namespace WelsaRa.WindowsDesktop
             if (m_deviceID != string.Empty)
             {
                 AuthenticationItem item = new AuthenticationItem();
-                item.ClientAuthenticationType = ClientAuthenticationType.Standard;
+                item.ClientAuthenticationType = ClientAuthenticationType.login;
                 item.DeviceID = m_deviceID;
                 item.FacebookID = authInfo.FacebookID;
                 item.AccessToken = authInfo.AccessToken;
@@ -293,13 +293,13 @@ namespace WelsaRa.WindowsDesktop
         private void AddNewDevice(AuthInfo authInfo)
         {
             AuthenticationItem item = new AuthenticationItem();
-            item.ClientAuthenticationType = ClientAuthenticationType.FirstTimeDeviceRegistration;
+            item.ClientAuthenticationType = ClientAuthenticationType.newDevice;
             item.AccessToken = authInfo.AccessToken;
             item.FacebookID = authInfo.FacebookID;
             item.DeviceName = Environment.MachineName;
             item.DeviceSignature = m_deviceSignature;
-            item.DevicePlatform = DevicePlatform.Desktop;
-            item.DeviceOS = DeviceOS.Windows;
+            item.DevicePlatform = DevicePlatform.desktop;
+            item.DeviceOS = DeviceOS.windows;
             item.DeviceType = string.Format("Windows-{0}-{1}", Environment.OSVersion.Platform, Environment.OSVersion.Version);
             item.Language = System.Threading.Thread.CurrentThread.CurrentCulture.ThreeLetterWindowsLanguageName;
             SetAuthenticationResponseQueue(item);
@@ -311,7 +311,7 @@ namespace WelsaRa.WindowsDesktop
         private void Logoff(AuthInfo authInfo)
         {
             AuthenticationItem item = new AuthenticationItem();
-            item.ClientAuthenticationType = ClientAuthenticationType.Logoff;
+            item.ClientAuthenticationType = ClientAuthenticationType.logoff;
             item.FacebookID = authInfo.FacebookID;
             item.DeviceID = authInfo.DeviceID;
             item.SessionToken = authInfo.SessionToken;
@@ -322,7 +322,7 @@ namespace WelsaRa.WindowsDesktop
         private void SeletePlaylist(string playlistName, string playlistID)
         {
             ServerRequestItem item = new ServerRequestItem();
-            item.ServerRequestType = ServerRequestType.Preferences;
+            item.ServerRequestType = ServerRequestType.updatePreferencesRequest;
             item.PlaylistIDAndNames = new List<KeyValuePair<string, string>>();
             item.PlaylistIDAndNames.Add(new KeyValuePair<string, string>(playlistName, playlistID));
             SendServerRequest(item, false);
@@ -492,7 +492,7 @@ namespace WelsaRa.WindowsDesktop
             {
                 ServerResponseItem response = CheckIfFileExists(message);
 
-                if (response.FileUploadStatus == FileUploadStatus.FileExists)
+                if (response.FileUploadStatus == FileUploadStatus.exists)
                 {
                     if (!message.FileMD5.Equals(response.FileMD5))
                     {
@@ -500,12 +500,12 @@ namespace WelsaRa.WindowsDesktop
                         {
                             if (!AddUploadFile(message))
                             {
-                                response.FileUploadStatus = FileUploadStatus.Uploading;
+                                response.FileUploadStatus = FileUploadStatus.inprogress;
                             }
                         }
                         else
                         {
-                            response.FileUploadStatus = FileUploadStatus.Busy;
+                            response.FileUploadStatus = FileUploadStatus.busy;
                         }
                     }
                 }
@@ -515,9 +515,9 @@ namespace WelsaRa.WindowsDesktop
 
             return new ServerResponseItem()
 	        {
-                ServerResponseType = ServerResponseType.GetUploadPermission,
+                ServerResponseType = ServerResponseType.fileUploadResponse,
                 TransactionID = message.TransactionID,
-                FileUploadStatus = FileUploadStatus.Uploading
+                FileUploadStatus = FileUploadStatus.inprogress
 	        };
 
         }
@@ -525,20 +525,20 @@ namespace WelsaRa.WindowsDesktop
         private ServerResponseItem CheckIfFileExists(DeviceControlItem message)
         {
             ServerResponseItem response = new ServerResponseItem();
-            response.ServerResponseType = ServerResponseType.GetUploadPermission;
+            response.ServerResponseType = ServerResponseType.fileUploadResponse;
 
             string filePath = Utility.DecodeFilePath(message.FilePath);
             FileInfo sourceFile = new FileInfo(filePath);
 
             if (sourceFile.Exists)
             {
-                response.FileUploadStatus = FileUploadStatus.FileExists;
+                response.FileUploadStatus = FileUploadStatus.exists;
                 response.FileSize = sourceFile.Length;
                 response.FileMD5 = Encryption.CalculateMD5Hash(sourceFile.OpenRead());
             }
             else
             {
-                response.FileUploadStatus = FileUploadStatus.FileNotFound;
+                response.FileUploadStatus = FileUploadStatus.failed;
             }
 
             return response;
@@ -549,7 +549,7 @@ namespace WelsaRa.WindowsDesktop
             if (AddUploadFilePart(message) == 1)
             {
                 MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.Upload;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.uploadFileStarted;
                 messageManagerEvent.ManagerEvent = message;
                 NotifyObservers(messageManagerEvent);
             }
@@ -650,7 +650,7 @@ namespace WelsaRa.WindowsDesktop
         private ServerResponseItem FileDownloadRequest(DeviceControlItem message)
         {
             ServerResponseItem response = new ServerResponseItem();
-            response.ServerResponseType = ServerResponseType.GetDownloadPermission;
+            response.ServerResponseType = ServerResponseType.fileDownloadResponse;
             
             string filePath = Utility.DecodeFilePath(message.FilePath);
 
@@ -665,7 +665,7 @@ namespace WelsaRa.WindowsDesktop
             {
                 if (!AddDownloadFile(message))
                 {
-                    response.FileDownloadResponse = FileDownloadResponse.BusyDownloading;
+                    response.FileDownloadResponse = FileDownloadResponse.inprogress;
                 }
                 else
                 {
@@ -690,17 +690,17 @@ namespace WelsaRa.WindowsDesktop
                         outStream.Close();
                         File.SetAttributes(tempPath, File.GetAttributes(tempPath) | FileAttributes.Hidden);
 
-                        response.FileDownloadResponse = FileDownloadResponse.CreatedTargetDownloadFile;
+                        response.FileDownloadResponse = FileDownloadResponse.OK;
                     }
                     else
                     {
-                        response.FileDownloadResponse = FileDownloadResponse.InsufficientStorageAvailable;
+                        response.FileDownloadResponse = FileDownloadResponse.notEnoughSpace;
                     }
                 }
             }
             else
             {
-                response.FileDownloadResponse = FileDownloadResponse.CreatedTargetDownloadFile;
+                response.FileDownloadResponse = FileDownloadResponse.OK;
             }
 
             return response;
@@ -717,7 +717,7 @@ namespace WelsaRa.WindowsDesktop
             if (partCount == 1)
             {
                 MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.Download;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.downloadFileStarted;
                 messageManagerEvent.ManagerEvent = message;
                 NotifyObservers(messageManagerEvent);
             }
@@ -731,7 +731,7 @@ namespace WelsaRa.WindowsDesktop
             FileInfo sourceFile = new FileInfo(filePath);
 
             ServerResponseItem item = new ServerResponseItem();
-            item.ServerResponseType = ServerResponseType.Delete;
+            item.ServerResponseType = ServerResponseType.deleteResponse;
 
             if (!IsFileBeingDownloaded(message))
             {
@@ -742,16 +742,16 @@ namespace WelsaRa.WindowsDesktop
                         sourceFile.Delete();
                     }
 
-                    item.DeleteStatus = DeleteStatus.Deleted;
+                    item.DeleteStatus = DeleteStatus.OK;
                 }
                 catch (IOException)
                 {
-                    item.DeleteStatus = DeleteStatus.FileLocked;
+                    item.DeleteStatus = DeleteStatus.failed;
                 }
             }
             else
             {
-                item.DeleteStatus = DeleteStatus.FileBeingDownloaded;
+                item.DeleteStatus = DeleteStatus.inprogress;
             }
 
             return item;
@@ -766,7 +766,7 @@ namespace WelsaRa.WindowsDesktop
             message.PlaylistAndID.ForEach(playlist => 
             {});
 
-            item.ServerResponseType = ServerResponseType.QueueCreated;
+            item.ServerResponseType = ServerResponseType.receiptOK;
             return item;
         }
         
@@ -830,11 +830,11 @@ namespace WelsaRa.WindowsDesktop
                     }
 
                     serverRequest.iTunesPath = new WelsaRaString(Utility.EncodeFilePath(m_iTunesPath));
-                    serverRequest.ServerRequestType = ServerRequestType.Preferences;
+                    serverRequest.ServerRequestType = ServerRequestType.updatePreferencesRequest;
                     SendServerRequest(serverRequest, false);
 
                     MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                    messageManagerEvent.NotificationType = MessageManagerNotificationType.PlaylistStatus;
+                    messageManagerEvent.NotificationType = MessageManagerNotificationType.libraryUpdated;
                     NotifyObservers(messageManagerEvent);
                     m_iTunesManager.StorePlaylistToFile(m_iTunesControlledPath, m_iTunesPath);
                     m_lastiTunesFileChange = System.DateTime.Now;
@@ -948,7 +948,7 @@ namespace WelsaRa.WindowsDesktop
                 {
                     List<string> guids = m_iTunesManager.GetTrackPersistentIDs(m_iTunesPath, item);
                     iTunesPlaylistUpdateRequest update = PopulateiTunesChange(item, guids);
-                    update.UpdateType = PlaylistUpdateType.Create;
+                    update.UpdateType = PlaylistUpdateType.newPlaylist;
                     updateRequests.Add(update);
                 });
 
@@ -956,7 +956,7 @@ namespace WelsaRa.WindowsDesktop
                 {
                     List<string> guids = m_iTunesManager.GetTrackPersistentIDs(m_iTunesPath, item);
                     iTunesPlaylistUpdateRequest update = PopulateiTunesChange(item, guids);
-                    update.UpdateType = PlaylistUpdateType.Delete;
+                    update.UpdateType = PlaylistUpdateType.removePlaylist;
                     updateRequests.Add(update);
                 });
 
@@ -964,14 +964,14 @@ namespace WelsaRa.WindowsDesktop
                 {
                     List<string> guids = m_iTunesManager.GetTrackPersistentIDs(m_iTunesPath, item);
                     iTunesPlaylistUpdateRequest update = PopulateiTunesChange(item, guids);
-                    update.UpdateType = PlaylistUpdateType.Update;
+                    update.UpdateType = PlaylistUpdateType.changedPlaylist;
                     updateRequests.Add(update);
                 });
 
                 updateRequests.ForEach(update => m_itunesUpdateQueue.AddMessage(update));
 
                 MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.PlaylistStatus;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.libraryUpdated;
                 NotifyObservers(messageManagerEvent);
                 m_iTunesManager.StorePlaylistToFile(m_iTunesControlledPath, m_iTunesPath);
             }
@@ -1044,7 +1044,7 @@ namespace WelsaRa.WindowsDesktop
             {
                 if (deviceID != string.Empty)
                 {
-                    item.Name = deviceID;
+                    item.DeviceName = deviceID;
                 }
 
                 if (iTunesPath != string.Empty)
@@ -1078,15 +1078,15 @@ namespace WelsaRa.WindowsDesktop
         {
             switch (observableType)
             {
-                case ObservableTypes.Window:
+                case ObservableTypes.windowManager:
                     WindowManagerEvent item = anObject as WindowManagerEvent;
 
                     switch (item.ObservableType)
                     {
-                        case ObservableTypes.SignUp:
+                        case ObservableTypes.newSubscriberWindow:
                             AddNewSubscriber(item.EventInfo as NewSubscriberWindowInfo);
                             break;
-                        case ObservableTypes.AddSubscriber:
+                        case ObservableTypes.newSubscriberSigningUp:
                             break;
                         default:
                             break;
@@ -1101,7 +1101,7 @@ namespace WelsaRa.WindowsDesktop
         {
             foreach (IObserver observer in m_observerCollection.Values)
             {
-                observer.Notify(ObservableTypes.MessageManager, message);
+                observer.Notify(ObservableTypes.messageManager, message);
             }
         }
         #endregion
@@ -1124,7 +1124,7 @@ namespace WelsaRa.WindowsDesktop
                     if (!CheckAndSetiTunesPath())
                     {
                         MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                        messageManagerEvent.NotificationType = MessageManagerNotificationType.iTunesPathError;
+                        messageManagerEvent.NotificationType = MessageManagerNotificationType.noiTunesLibrary;
                         NotifyObservers(messageManagerEvent);
                     }
                 }
@@ -1276,7 +1276,7 @@ namespace WelsaRa.WindowsDesktop
 
             foreach (KeyValuePair<int, ServerResponseItem> responseResult in response)
             {
-                if (responseResult.Value.ServerResponseType == ServerResponseType.FileDownloadFromS3)
+                if (responseResult.Value.ServerResponseType == ServerResponseType.downloadResponse)
                 {
                     RemoveDownloadFilePart(responseResult.Value.FilePath.ToString());
                 }
@@ -1289,19 +1289,19 @@ namespace WelsaRa.WindowsDesktop
 
             foreach (KeyValuePair<int, ServerResponseItem> responseResult in response)
             {
-                if (responseResult.Value.ServerResponseType == ServerResponseType.FileUploadToS3)
+                if (responseResult.Value.ServerResponseType == ServerResponseType.uploadResponse)
                 {
                     if (RemoveUploadFilePart(responseResult.Value.FilePath.ToString()) == 0)
                     {
                         MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
 
-                        if (responseResult.Value.UploadStatus == UploadStatus.Failed)
+                        if (responseResult.Value.UploadStatus == UploadStatus.failed)
                         {
-                            messageManagerEvent.NotificationType = MessageManagerNotificationType.UploadFailed;
+                            messageManagerEvent.NotificationType = MessageManagerNotificationType.uploadFileFailed;
                         }
                         else
                         {
-                            messageManagerEvent.NotificationType = MessageManagerNotificationType.UploadComplete;
+                            messageManagerEvent.NotificationType = MessageManagerNotificationType.uploadFileComplete;
                         }
 
                         messageManagerEvent.ManagerEvent = responseResult.Value;
@@ -1327,7 +1327,7 @@ namespace WelsaRa.WindowsDesktop
         {
             MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
             messageManagerEvent.ManagerEvent = null;
-            messageManagerEvent.NotificationType = MessageManagerNotificationType.AuthenticationTimeout;
+            messageManagerEvent.NotificationType = MessageManagerNotificationType.authTimeOut;
             NotifyObservers(messageManagerEvent); 
         }
         #endregion
@@ -1347,7 +1347,7 @@ namespace WelsaRa.WindowsDesktop
             if (!m_serverRequestQueue.AddMessage(request))
             {
                 MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.QueueError;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.amazonSQSError;
                 NotifyObservers(messageManagerEvent);
                 return false;
             }
@@ -1424,7 +1424,7 @@ namespace WelsaRa.WindowsDesktop
             else
             {
                 MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.QueueError;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.amazonSQSError;
                 NotifyObservers(messageManagerEvent);
             }
         }
@@ -1453,10 +1453,10 @@ namespace WelsaRa.WindowsDesktop
 
             switch (message.AuthenticationResponseType)
             {
-                case AuthenticationResponseType.OK:
+                case AuthenticationResponseType.authOK:
                     ProcessAuthOK(message, request);
                     break;
-                case AuthenticationResponseType.RequestFailed:
+                case AuthenticationResponseType.requestFailed:
                     ProcessRequestFailed(message);
                     break;
                 default:
@@ -1471,25 +1471,25 @@ namespace WelsaRa.WindowsDesktop
 
             switch (message.ControlMessageType)
             {
-                case ControlMessageType.CreateQueues:
+                case ControlMessageType.queueNames:
                     response = CreateQueues(message);
                     break;
-                case ControlMessageType.FileUploadRequest:
+                case ControlMessageType.fileUploadRequest:
                     response = FileUploadRequest(message);
                     break;
-                case ControlMessageType.FileUpload:
+                case ControlMessageType.uploadRequest:
                     UploadFile(message);
                     break;
-                case ControlMessageType.FileDownloadRequest:
+                case ControlMessageType.fileDownloadRequest:
                     response = FileDownloadRequest(message);
                     break;
-                case ControlMessageType.FileDownload:
+                case ControlMessageType.downloadRequest:
                     response = DownloadFile(message);
                     break;
-                case ControlMessageType.Delete:
+                case ControlMessageType.deleteFile:
                     response = DeleteFile(message);
                     break;
-                case ControlMessageType.UpdatePlaylists:
+                case ControlMessageType.updatePlaylists:
                     response = UpdatePlaylists(message);
                     break;
                 default:
@@ -1509,17 +1509,17 @@ namespace WelsaRa.WindowsDesktop
 
             switch (message.ClientAuthenticationType)
             {
-                case ClientAuthenticationType.Standard:
+                case ClientAuthenticationType.login:
                     m_sessionToken = message.SessionToken;
                     m_deviceControlQueue = new DeviceControlQueue(message.DeviceControlQueueName);
                     m_authenticated = true;
                     message.DeviceID = m_deviceID;
                     messageManagerEvent = new MessageManagerEvent();
                     break;
-                case ClientAuthenticationType.FirstTimeDeviceRegistration:
+                case ClientAuthenticationType.newDevice:
                     m_deviceID = message.DeviceID;
                     UpdateDeviceProfileDeviceID(m_deviceID);
-                    Authenticate(request.FacebookID, request.AccessToken, YesNo.NotSet);
+                    Authenticate(request.FacebookID, request.AccessToken, YesNo.unknown);
                     break;
                 default:
                     break;
@@ -1528,7 +1528,7 @@ namespace WelsaRa.WindowsDesktop
             if (messageManagerEvent != null)
             {
                 messageManagerEvent.ManagerEvent = message;
-                messageManagerEvent.NotificationType = MessageManagerNotificationType.Authentication;
+                messageManagerEvent.NotificationType = MessageManagerNotificationType.authenticationResponse;
                 NotifyObservers(messageManagerEvent);
             }
         }
@@ -1536,7 +1536,7 @@ namespace WelsaRa.WindowsDesktop
         private void ProcessRequestFailed(AuthenticationResponseItem message)
         {
             MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
-            messageManagerEvent.NotificationType = MessageManagerNotificationType.Authentication;
+            messageManagerEvent.NotificationType = MessageManagerNotificationType.authenticationResponse;
             messageManagerEvent.ManagerEvent = message;
             NotifyObservers(messageManagerEvent);
         }
@@ -1544,9 +1544,9 @@ namespace WelsaRa.WindowsDesktop
         private ServerResponseItem CreateQueues(DeviceControlItem message)
         {
             ServerResponseItem item = new ServerResponseItem();
-            item.ServerResponseType = ServerResponseType.QueueCreated;
-            m_serverRequestQueue = new ServerRequestQueue(message.QueueNames[QueueType.ServerRequest]);
-            m_serverResponseQueue = new ServerResponseQueue(message.QueueNames[QueueType.ServerResponse]);
+            item.ServerResponseType = ServerResponseType.receiptOK;
+            m_serverRequestQueue = new ServerRequestQueue(message.QueueNames[QueueType.serverRequest]);
+            m_serverResponseQueue = new ServerResponseQueue(message.QueueNames[QueueType.serverResponse]);
             m_itunesUpdateQueue = new iTunesPlaylistUpdateQueue(message.QueueNames[QueueType.iTunesUpdate]);
             return item;
         }
@@ -1555,7 +1555,7 @@ namespace WelsaRa.WindowsDesktop
         {
             MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
             messageManagerEvent.ManagerEvent = messageObject;
-            messageManagerEvent.NotificationType = MessageManagerNotificationType.QueueError;
+            messageManagerEvent.NotificationType = MessageManagerNotificationType.amazonSQSError;
             NotifyObservers(messageManagerEvent);
         }
 
@@ -1563,7 +1563,7 @@ namespace WelsaRa.WindowsDesktop
         {
             MessageManagerEvent messageManagerEvent = new MessageManagerEvent();
             messageManagerEvent.ManagerEvent = messageObject;
-            messageManagerEvent.NotificationType = MessageManagerNotificationType.Network;
+            messageManagerEvent.NotificationType = MessageManagerNotificationType.networkError;
             NotifyObservers(messageManagerEvent);
         }
         #endregion

@@ -3,8 +3,6 @@ using WelsaRa.Model;
 using Affirma.ThreeSharp;
 using Affirma.ThreeSharp.Model;
 using Affirma.ThreeSharp.Query;
-using Affirma.ThreeSharp.Statistics;
-using Affirma.ThreeSharp.Wrapper;
 using System.IO;
 using WelsaRa.Common.Enums;
 using System.Security.Policy;
@@ -47,8 +45,8 @@ namespace WelsaRa.WindowsDesktop
 
                     serverResponseItem = new ServerResponseItem();
                     serverResponseItem.FileSize = m_request.BytesTransferred;
-                    serverResponseItem.UploadStatus = UploadStatus.UploadSucceeded;
-                    serverResponseItem.ServerResponseType = ServerResponseType.UploadFileResponse;
+                    serverResponseItem.UploadStatus = UploadStatus.OK;
+                    serverResponseItem.ServerResponseType = ServerResponseType.uploadResponse;
                     serverResponseItem.TransactionID = DeviceControlItem.TransactionID;
                     serverResponseItem.FilePath = DeviceControlItem.FilePath;
                 }
@@ -56,8 +54,8 @@ namespace WelsaRa.WindowsDesktop
                 {
                     serverResponseItem = new ServerResponseItem();
                     serverResponseItem.FileSize = 0;
-                    serverResponseItem.ServerResponseType = ServerResponseType.UploadFileResponse;
-                    serverResponseItem.UploadStatus = UploadStatus.UploadFailed;
+                    serverResponseItem.ServerResponseType = ServerResponseType.uploadResponse;
+                    serverResponseItem.UploadStatus = UploadStatus.failed;
                     serverResponseItem.TransactionID = DeviceControlItem.TransactionID;
                     serverResponseItem.FilePath = DeviceControlItem.FilePath; ;
                 }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using WelsaRa.Common;
 using WelsaRa.Common.Interfaces;
-using WelsaRa.Common.WelsaRaDelegates;
+using static WelsaRa.Common.WelsaRaDelegates;
 using WelsaRa.Forms;
 using WelsaRa.Model;
 using WelsaRa.Common.Enums;
@@ -51,10 +51,10 @@ namespace WelsaRa.WindowsDesktop
         {
             switch(observableType)
             {
-                case ObservableTypes.FromMessageManager:
+                case ObservableTypes.messageManager:
                     ProcessMessageManagerEvent(anObject as MessageManagerEvent);
                     break;
-                case ObservableTypes.FromNewSubscriberWindow:
+                case ObservableTypes.newSubscriberWindow:
                     ProcessNewSubscriberWindow(anObject as NewSubscriberWindowInfo);
                     break;
 
@@ -100,7 +100,7 @@ namespace WelsaRa.WindowsDesktop
         {
             foreach(IObserver observer in m_observersCollection.Values)
             {
-                observer.Notify(ObservableTypes.FromWindowManager, windowEvent);
+                observer.Notify(ObservableTypes.windowManager, windowEvent);
             }
         }
 
@@ -108,7 +108,7 @@ namespace WelsaRa.WindowsDesktop
         {
             WindowManagerEvent windowEvent = new WindowManagerEvent();
             windowEvent.EventInfo = newSubInfo;
-            windowEvent.ObservableType = ObservableTypes.FromNewSubscriberWindow;
+            windowEvent.ObservableType = ObservableTypes.newSubscriberWindow;
             NotifyObservers(windowEvent);
         }
 
@@ -116,11 +116,11 @@ namespace WelsaRa.WindowsDesktop
         {
             switch(messageEvent.NotificationType)
             {
-                case MessageManagerNotificationType.FromMessageHandler:
+                case MessageManagerNotificationType.authenticationResponse:
                     AuthenticationResponseItem authResponse = messageEvent.ManagerEvent as AuthenticationResponseItem;
                     switch(authResponse.AuthenticationResponseType)
                     {
-                        case AuthenticationResponseType.FromNewSubscriberNotFound:
+                        case AuthenticationResponseType.requestFailed:
                             DisplayNewSubscriberWindow();
                             break;
                     }

@@ -1,7 +1,6 @@
 using System.Windows;
 using WelsaRa.Common;
 using WelsaRa.Common.Utilities;
-using WelsaRa.Common.ConfigurationManager;
 using WelsaRa.Common.Interfaces;
 using WelsaRa.Common.Enums;
 

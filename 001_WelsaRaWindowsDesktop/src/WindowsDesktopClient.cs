@@ -7,7 +7,6 @@ using System.IO;
 using System.Diagnostics;
 
 using WelsaRa.Common;
-using WelsaRa.Queue.Items;
 using WelsaRa.Common.Utilities;
 using WelsaRa.Playlist;
 using WelsaRa.Common.Enums;
@@ -395,7 +394,7 @@ namespace WelsaRa.WindowsDesktop
                 {
                     UpdateNotificationStatus("Signing In", false, false);
                     ShowBallonTip("Signing In", "Signing In");
-                    m_messageManager.Authenticate(loginInfo.FacebookID, loginInfo.AccessToken, YesNo.N);
+                    m_messageManager.Authenticate(loginInfo.FacebookID, loginInfo.AccessToken, YesNo.no);
                 }
                 else
                 {
@@ -485,7 +484,7 @@ namespace WelsaRa.WindowsDesktop
             ObservableTypes observableType = windowEvent.ObservableType;
             switch (observableType)
             {
-                case (ObservableTypes.NewSubscriberWindow):
+                case (ObservableTypes.newSubscriberWindow):
                     HandleNewSubscriberWindowEvent(windowEvent.EventInfo as NewSubscriberWindowInfo);
                     break;
                 default:
@@ -497,11 +496,11 @@ namespace WelsaRa.WindowsDesktop
         {
             switch (messageEvent.NotificationType)
             {
-                case (MessageManagerNotificationType.AuthenticationResponse):
+                case (MessageManagerNotificationType.authenticationResponse):
                     AuthenticationResponseItem response = messageEvent.ManagerEvent as AuthenticationResponseItem;
                     HandleAuthenticationResponse(response);
                     break;
-                case (MessageManagerNotificationType.SerivceError):
+                case (MessageManagerNotificationType.restartMessageManager):
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     // A plain service error restarts the manager and signs in again at once; only
                     // ServiceNotStarted and ServiceConnectionFailed also set the SQS flag for a 30
@@ -511,7 +510,7 @@ namespace WelsaRa.WindowsDesktop
                     m_restartMessageManager = true;
                     UpdateIconAsError();
                     break;
-                case (MessageManagerNotificationType.ServiceNotStarted):
+                case (MessageManagerNotificationType.amazonSQSError):
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
                     ShowBallonTip("Music ValviRio services could not be reached.\n Waiting 30 seconds then trying again.", "Uh oh");
@@ -519,27 +518,27 @@ namespace WelsaRa.WindowsDesktop
                     m_restartMessageManager = true;
                     UpdateIconAsError();
                     break;
-                case (MessageManagerNotificationType.ServiceErrorForClient):
+                case (MessageManagerNotificationType.networkError):
                     HandleNetworkDown();
                     break;
-                case (MessageManagerNotificationType.UploadStarted):
+                case (MessageManagerNotificationType.uploadFileStarted):
                     AddInprogressUpload(messageEvent);
                     UpdateNotificationStatus(m_notificationIcon.Text, true, false);
                     break;
-                case (MessageManagerNotificationType.UploadCompleted):
+                case (MessageManagerNotificationType.uploadFileComplete):
                     MarkUploadDone(messageEvent, true);
                     UpdateNotificationStatus(m_notificationIcon.Text, true, false);
                     break;
-                case (MessageManagerNotificationType.UploadFailed):
+                case (MessageManagerNotificationType.uploadFileFailed):
                     MarkUploadDone(messageEvent, false);
                     UpdateNotificationStatus(m_notificationIcon.Text, true, false);
                     break;
-                case (MessageManagerNotificationType.PlaylistUpdated):
+                case (MessageManagerNotificationType.libraryUpdated):
                     // The stamp is local time, for example 03/14/2024 09:05 style text.
                     m_playlistDate.Text = DateTime.Now.ToString("MM/dd/yyyy HH:mm");
                     UpdateNotificationStatus(m_notificationIcon.Text, true, false);
                     break;
-                case (MessageManagerNotificationType.NoLibraryFound):
+                case (MessageManagerNotificationType.noiTunesLibrary):
                     UpdateNotificationStatus("Music ValviRio: Can't find your iTunes Library.  Do you have iTunes installed?", false, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     ShowBallonTip("Can't find your iTunes Music Library.  Do you have iTunes installed?", "Uh oh");
@@ -549,7 +548,7 @@ namespace WelsaRa.WindowsDesktop
                     m_restartMessageManager = false;
                     UpdateIconAsError();
                     break;
-                case (MessageManagerNotificationType.ServiceConnectionFailed):
+                case (MessageManagerNotificationType.serviceConnectionFailed):
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     ShowBallonTip("Cannot connect to ValviRio services.  Waiting 30 seconds then trying again.", "Uh oh");
@@ -564,11 +563,11 @@ namespace WelsaRa.WindowsDesktop
         {
             switch (message.AuthenticationResponseType)
             {
-                case AuthenticationResponseType.OK:
+                case AuthenticationResponseType.authOK:
                     HandleAuthOK(message);
                     break;
 
-                case AuthenticationResponseType.Failed:
+                case AuthenticationResponseType.requestFailed:
                     UpdateNotificationStatus(false);
                     ShowBallonTip(message.AuthenticationFailureMessage, "Uh Oh");
                     break;
@@ -588,14 +587,14 @@ namespace WelsaRa.WindowsDesktop
         {
             switch (message.ClientAuthenticationType)
             {
-                case ClientAuthenticationType.Existing:
+                case ClientAuthenticationType.login:
                     WriteLoginFile(m_facebookID, m_accessToken, true);
                     UpdateNotificationStatus("Signed In", true, false);
                     UpdateIcon();
                     ShowBallonTip("You are signed into Music ValviRio.", "Signed In");
                     break;
 
-                case ClientAuthenticationType.New:
+                case ClientAuthenticationType.newUser:
                     WriteLoginFile(m_facebookID, m_accessToken, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Info;
                     ShowBallonTip("Welcome to Music ValviRio.", "Welcome");
@@ -622,11 +621,11 @@ namespace WelsaRa.WindowsDesktop
         {
             switch (observableType)
             {
-                case ObservableTypes.WindowManagerWindow:
+                case ObservableTypes.windowManager:
                     ProcessWindowManagerEvent(anObject as WindowManagerEvent);
                     break;
 
-                case ObservableTypes.MessageManager:
+                case ObservableTypes.messageManager:
                     ProcessMessageManagerEvent(anObject as MessageManagerEvent);
                     break;
 

@@ -20,6 +20,7 @@ namespace WelsaRa.Common.Enums
         libraryUpdated,
         noiTunesLibrary,
         authTimeOut,
-        networkError
+        networkError,
+        serviceConnectionFailed
     }
 }

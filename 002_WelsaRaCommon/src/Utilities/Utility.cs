@@ -43,7 +43,7 @@ namespace WelsaRa.Common.Utilities
                 var client = new WebClient();
 
                 // The response body is returned as read, and request failures are not caught here.
-                objStream = client.OpenRead("http://myip.example/ip.php");
+                objStream = client.OpenRead(Properties.Settings.Default.ExternalIPAddressUrl);
 
                 objReader = new System.IO.StreamReader(objStream);
 
