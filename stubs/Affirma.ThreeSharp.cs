@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Affirma.ThreeSharp.Model;
 
@@ -112,6 +113,7 @@ namespace Affirma.ThreeSharp.Query
         /// <summary>Copies the request's stream chunk by chunk, honouring Delay and StopRequest, then stores it.</summary>
         public ObjectAddResponse ObjectAdd(ObjectAddRequest request)
         {
+            CheckBucketName(request.BucketName);
             var data = new MemoryStream();
             var buffer = new byte[ChunkSize];
             using (Stream source = request.DataStream)
@@ -143,6 +145,13 @@ namespace Affirma.ThreeSharp.Query
                     throw new ThreeSharpException("The specified key does not exist.", HttpStatusCode.NotFound, "NoSuchKey");
             }
             return new ObjectGetResponse { StatusCode = HttpStatusCode.OK, Data = data };
+        }
+
+        /// <summary>S3's rule: 3 to 63 lower-case letters, digits, dots and hyphens, starting and ending with a letter or digit.</summary>
+        private static void CheckBucketName(string bucketName)
+        {
+            if (bucketName == null || !Regex.IsMatch(bucketName, "^[a-z0-9][a-z0-9.-]{1,61}[a-z0-9]$"))
+                throw new ThreeSharpException("The specified bucket is not valid.", HttpStatusCode.BadRequest, "InvalidBucketName");
         }
 
         public long GetTotalBytesUploaded()

@@ -35,7 +35,7 @@ namespace WelsaRa.WindowsDesktop
                     int bytesRead = 0;
                     Byte[] buffer = new Byte[4096];
 
-                    while((IsStop() == false) && (bytesRead < DeviceControlItem.DownloadSize))
+                    while((IsStop() == false) && (BytesDownloaded < DeviceControlItem.DownloadSize))
                     {
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
 
@@ -64,7 +64,7 @@ namespace WelsaRa.WindowsDesktop
             }
             else
             {
-                responseItem.DownloadStatus = DownloadStatus.complete;
+                responseItem.DownloadStatus = DownloadStatus.partial;
             }
 
             return responseItem;

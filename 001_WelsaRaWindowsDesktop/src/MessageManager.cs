@@ -939,8 +939,8 @@ namespace WelsaRa.WindowsDesktop
                 List<iTunesPlaylistItem>[] changes = m_iTunesManager.GetPlaylistChanges(currentPlaylist, controlledPlaylist);
 
                 List<iTunesPlaylistItem> adds = changes[0];
-                List<iTunesPlaylistItem> removes = changes[1];
-                List<iTunesPlaylistItem> updates = changes[2];
+                List<iTunesPlaylistItem> removes = changes[2];
+                List<iTunesPlaylistItem> updates = changes[1];
 
                 List<iTunesPlaylistUpdateRequest> updateRequests = new List<iTunesPlaylistUpdateRequest>();
 
