@@ -980,13 +980,13 @@ namespace WelsaRa.Common
 				}
 			}
 
-			while (index < csv.Length - 1)
+			while (index < csv.Length)
 			{
 				string str = Unescape(csv.Substring(index, endIndex - index));
 				returnValue.Add(str);
 				index = endIndex + 1;
 
-				if (index < csv.Length - 1)
+				if (index < csv.Length)
 				{
 					char indexChar = csv[index];
 					if (indexChar.Equals('\"'))
