@@ -41,7 +41,7 @@ namespace WelsaRa.Tests
                 Updates = new iTunesPlaylistUpdateQueue(Names[QueueType.iTunesUpdate]);
             }
 
-            public string Send(DeviceControlItem message, bool answered)
+            public string Post(DeviceControlItem message)
             {
                 message.SessionToken = Client.SessionToken;
                 message.TransactionID = "t-" + (++m_transaction);
@@ -51,7 +51,7 @@ namespace WelsaRa.Tests
 
             public ServerResponseItem Send(DeviceControlItem message)
             {
-                return Answer(Send(message, true));
+                return Answer(Post(message));
             }
 
             public ServerResponseItem Answer(string transactionID)
@@ -178,7 +178,7 @@ namespace WelsaRa.Tests
 
                 // The first request for a new file reads the free disk space; the second finds it downloading.
                 string wanted = Path.Combine(session.Folder, "wanted.mp3");
-                session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.fileDownloadRequest, FilePath = Encoded(wanted), FileMD5 = "new", DownloadSize = 5 }, false);
+                session.Post(new DeviceControlItem { ControlMessageType = ControlMessageType.fileDownloadRequest, FilePath = Encoded(wanted), FileMD5 = "new", DownloadSize = 5 });
                 DesktopTests.Until(() => session.Client.DeviceControl.GetNumberOfMessages() == 0 ? wanted : null);
                 Assert.Equal(FileDownloadResponse.inprogress, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.fileDownloadRequest, FilePath = Encoded(wanted), FileMD5 = "new", DownloadSize = 5 }).FileDownloadResponse);
                 Assert.Equal(DeleteStatus.inprogress, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.deleteFile, FilePath = Encoded(wanted) }).DeleteStatus);
