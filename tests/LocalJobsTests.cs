@@ -71,7 +71,6 @@ namespace WelsaRa.Tests
             Assert.Same(package, thread.WorkPackage);
 
             pool.Stop();
-            thread.Stop();
             DesktopTests.Until(() => thread.IsStopped && pool.IsStopped ? thread : null);
             Assert.Equal(default(int), pool.AddWorkAndWait(new Square { Value = 3 }));
         }

@@ -193,6 +193,8 @@ namespace WelsaRa.Tests
             MachineTimeDomain machineTime = new MachineTimeDomain();
             Assert.True(machineTime.CreateDomain());
             MachineTimeCalculator calculator = MachineTimeCalculator.GetInstance();
+            FieldInfo nextLogTime = typeof(MachineTimeCalculator).GetField("m_nextLogTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            nextLogTime.SetValue(calculator, DateTime.MaxValue);
             calculator.CollectStats = true;
             // Statistics group a domain under its name up to the last dash.
             string domainName = Unique("timed").Replace("-", "");
@@ -201,8 +203,9 @@ namespace WelsaRa.Tests
             domain.AddAndReplaceItem(Fact("t", 1, 1));
             domain.GetAllItems();
 
-            // The first write is due a minute after the calculator starts; bring it forward.
-            typeof(MachineTimeCalculator).GetField("m_nextLogTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(calculator, DateTime.Now);
+            // Writes are due every ten minutes, the first a minute after the calculator starts; bring
+            // the next one forward.
+            nextLogTime.SetValue(calculator, DateTime.Now);
             calculator.Start();
             MachineTimeItem written = null;
             for (int i = 0; i < 50 && written == null; i++)
