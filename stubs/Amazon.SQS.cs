@@ -77,7 +77,7 @@ namespace Amazon.SQS
             {
                 StoredQueue queue = Queue(request.QueueName);
                 var result = new GetQueueAttributesResult();
-                if (request.AttributeName.Contains("ApproximateNumberOfMessages") || request.AttributeName.Contains("All"))
+                if (request.AttributeName.Contains("ApproximateNumberOfMessages"))
                     result.Attribute.Add(new Model.Attribute { Name = "ApproximateNumberOfMessages", Value = queue.Messages.Count(m => m.VisibleAt <= DateTime.UtcNow).ToString() });
                 return new GetQueueAttributesResponse { GetQueueAttributesResult = result, ResponseMetadata = new ResponseMetadata() };
             }

@@ -39,7 +39,7 @@ namespace Amazon.SimpleDB
 
     public class AmazonSimpleDBClient
     {
-        private const int DefaultLimit = 100;
+        internal const int DefaultLimit = 100;
         // domain -> item name -> attribute name -> values
         private static readonly Dictionary<string, SortedDictionary<string, Dictionary<string, List<string>>>> s_domains =
             new Dictionary<string, SortedDictionary<string, Dictionary<string, List<string>>>>();
@@ -109,7 +109,7 @@ namespace Amazon.SimpleDB
             {
                 Dictionary<string, List<string>> item;
                 if (Domain(request.DomainName).TryGetValue(request.ItemName, out item))
-                    response.GetAttributesResult.Attribute = ToAttributes(item, request.AttributeName);
+                    response.GetAttributesResult.Attribute = ToAttributes(item);
             });
         }
 
@@ -134,9 +134,8 @@ namespace Amazon.SimpleDB
             {
                 List<string> names = s_domains.Keys.OrderBy(n => n, StringComparer.Ordinal).ToList();
                 int start = string.IsNullOrEmpty(request.NextToken) ? 0 : int.Parse(request.NextToken);
-                int max = request.MaxNumberOfDomains > 0 ? request.MaxNumberOfDomains : DefaultLimit;
-                response.ListDomainsResult.DomainName = names.Skip(start).Take(max).ToList();
-                if (start + max < names.Count) response.ListDomainsResult.NextToken = (start + max).ToString();
+                response.ListDomainsResult.DomainName = names.Skip(start).Take(DefaultLimit).ToList();
+                if (start + DefaultLimit < names.Count) response.ListDomainsResult.NextToken = (start + DefaultLimit).ToString();
             });
         }
 
@@ -192,9 +191,9 @@ namespace Amazon.SimpleDB
             Dictionary<string, List<string>> item;
             if (!items.TryGetValue(itemName, out item))
                 item = new Dictionary<string, List<string>>();
-            foreach (ReplaceableAttribute attribute in attributes ?? new List<ReplaceableAttribute>())
+            foreach (ReplaceableAttribute attribute in attributes)
                 if (attribute.Replace) item.Remove(attribute.Name);
-            foreach (ReplaceableAttribute attribute in attributes ?? new List<ReplaceableAttribute>())
+            foreach (ReplaceableAttribute attribute in attributes)
             {
                 List<string> values;
                 if (!item.TryGetValue(attribute.Name, out values)) item[attribute.Name] = values = new List<string>();
@@ -203,10 +202,9 @@ namespace Amazon.SimpleDB
             if (item.Count > 0) items[itemName] = item;
         }
 
-        internal static List<Model.Attribute> ToAttributes(Dictionary<string, List<string>> item, List<string> names)
+        internal static List<Model.Attribute> ToAttributes(Dictionary<string, List<string>> item)
         {
-            return item.Where(a => names == null || names.Count == 0 || names.Contains(a.Key))
-                .SelectMany(a => a.Value.Select(v => new Model.Attribute { Name = a.Key, Value = v })).ToList();
+            return item.SelectMany(a => a.Value.Select(v => new Model.Attribute { Name = a.Key, Value = v })).ToList();
         }
     }
 
@@ -239,7 +237,7 @@ namespace Amazon.SimpleDB
                     .OrderBy(i => i.Value[order].OrderBy(v => v, StringComparer.Ordinal).First(), StringComparer.Ordinal);
             }
             var all = matching.ToList();
-            int limit = statement.Groups["limit"].Success ? int.Parse(statement.Groups["limit"].Value) : 100;
+            int limit = statement.Groups["limit"].Success ? int.Parse(statement.Groups["limit"].Value) : AmazonSimpleDBClient.DefaultLimit;
             int start = string.IsNullOrEmpty(request.NextToken) ? 0 : int.Parse(request.NextToken);
             var page = all.Skip(start).Take(limit).ToList();
             if (start + page.Count < all.Count) result.NextToken = (start + page.Count).ToString();
@@ -252,7 +250,7 @@ namespace Amazon.SimpleDB
                 return;
             }
             foreach (var entry in page)
-                result.Item.Add(new Item { Name = entry.Key, Attribute = AmazonSimpleDBClient.ToAttributes(entry.Value, null) });
+                result.Item.Add(new Item { Name = entry.Key, Attribute = AmazonSimpleDBClient.ToAttributes(entry.Value) });
         }
 
         private static Func<Dictionary<string, List<string>>, bool> ParseWhere(string text)
@@ -378,7 +376,6 @@ namespace Amazon.SimpleDB.Model
     {
         public string DomainName { get; set; }
         public string ItemName { get; set; }
-        public List<string> AttributeName { get; set; } = new List<string>();
         public bool ConsistentRead { get; set; }
     }
 
@@ -395,7 +392,6 @@ namespace Amazon.SimpleDB.Model
 
     public class ListDomainsRequest
     {
-        public int MaxNumberOfDomains { get; set; }
         public string NextToken { get; set; }
     }
 
@@ -408,13 +404,11 @@ namespace Amazon.SimpleDB.Model
     public class GetAttributesResult
     {
         public List<Attribute> Attribute { get; set; } = new List<Attribute>();
-        public bool IsSetAttribute() { return Attribute != null && Attribute.Count > 0; }
     }
 
     public class GetAttributesResponse : Response
     {
         public GetAttributesResult GetAttributesResult { get; set; }
-        public bool IsSetGetAttributesResult() { return GetAttributesResult != null; }
     }
 
     public class SelectResult

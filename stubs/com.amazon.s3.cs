@@ -7,7 +7,7 @@ using System.Text;
 
 namespace com.amazon.s3
 {
-    public enum CallingFormat { SUBDOMAIN, PATH }
+    public enum CallingFormat { SUBDOMAIN }
 
     public class QueryStringAuthGenerator
     {
@@ -38,9 +38,7 @@ namespace com.amazon.s3
                 signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(
                     string.Format("GET\n\n\n{0}\n{1}", expires, resource))));
             }
-            string host = CallingFormat == CallingFormat.SUBDOMAIN
-                ? bucket + ".s3.amazonaws.com/" + Uri.EscapeUriString(key)
-                : "s3.amazonaws.com" + resource;
+            string host = bucket + ".s3.amazonaws.com/" + Uri.EscapeUriString(key);
             return string.Format("{0}://{1}?Signature={2}&Expires={3}&AWSAccessKeyId={4}",
                 m_isSecure ? "https" : "http", host, Uri.EscapeDataString(signature), expires, m_awsAccessKeyId);
         }
