@@ -23,13 +23,12 @@ namespace Amazon.SimpleDB
             ErrorCode = errorCode;
             ErrorType = "Sender";
             StatusCode = statusCode;
-            BoxUsage = "0.0000001";
             RequestId = Guid.NewGuid().ToString();
         }
 
         public string ErrorCode { get; private set; }
         public string ErrorType { get; private set; }
-        public string BoxUsage { get; private set; }
+        public string BoxUsage { get; internal set; }
         public string RequestId { get; private set; }
         public HttpStatusCode StatusCode { get; private set; }
         public string XML { get { return string.Format("<Error><Code>{0}</Code><Message>{1}</Message></Error>", ErrorCode, Message); } }
@@ -160,21 +159,30 @@ namespace Amazon.SimpleDB
             return Call(response, () => SelectQuery.Run(request, response.SelectResult));
         }
 
-        /// <summary>Runs one call under the store's lock and reports its own machine time as box usage.</summary>
+        /// <summary>Runs one call under the store's lock and reports its own machine time as box usage,
+        /// on the response or on the error it fails with.</summary>
         private static TResponse Call<TResponse>(TResponse response, Action action) where TResponse : Response
         {
             Stopwatch watch = Stopwatch.StartNew();
-            lock (s_domains)
+            try
             {
-                action();
+                lock (s_domains)
+                {
+                    action();
+                }
             }
-            double hours = Math.Max(watch.Elapsed.TotalHours, 0.0000001);
-            response.ResponseMetadata = new ResponseMetadata
+            catch (AmazonSimpleDBException e)
             {
-                RequestId = Guid.NewGuid().ToString(),
-                BoxUsage = hours.ToString("0.0000000###", CultureInfo.InvariantCulture)
-            };
+                e.BoxUsage = BoxUsage(watch);
+                throw;
+            }
+            response.ResponseMetadata = new ResponseMetadata { RequestId = Guid.NewGuid().ToString(), BoxUsage = BoxUsage(watch) };
             return response;
+        }
+
+        private static string BoxUsage(Stopwatch watch)
+        {
+            return Math.Max(watch.Elapsed.TotalHours, 0.0000001).ToString("0.0000000###", CultureInfo.InvariantCulture);
         }
 
         internal static SortedDictionary<string, Dictionary<string, List<string>>> Domain(string name)

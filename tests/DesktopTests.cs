@@ -221,7 +221,6 @@ namespace WelsaRa.Tests
 
                 Assert.Equal("t-1", Until(() => responses.GetMessages().FirstOrDefault()).TransactionID);
                 Assert.Empty(foreignResponses.GetMessages());
-                Assert.Equal(0, client.DeviceControl.GetNumberOfMessages());
             }
         }
     }

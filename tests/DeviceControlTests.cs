@@ -6,8 +6,6 @@ using System.Threading;
 using Affirma.ThreeSharp;
 using Affirma.ThreeSharp.Model;
 using Affirma.ThreeSharp.Query;
-using Amazon.SQS;
-using Amazon.SQS.Model;
 using WelsaRa.Common;
 using WelsaRa.Common.Enums;
 using WelsaRa.Common.Utilities;
@@ -36,9 +34,11 @@ namespace WelsaRa.Tests
                 Client = DesktopTests.SignedIn(library);
                 Names = new Dictionary<QueueType, string> { { QueueType.serverRequest, Unique("r") }, { QueueType.serverResponse, Unique("s") }, { QueueType.iTunesUpdate, Unique("u") } };
                 Responses = new ServerResponseQueue(Names[QueueType.serverResponse]);
-                Assert.Equal(ServerResponseType.receiptOK, Send(new DeviceControlItem { ControlMessageType = ControlMessageType.queueNames, QueueNames = Names }).ServerResponseType);
                 Requests = new ServerRequestQueue(Names[QueueType.serverRequest]);
                 Updates = new iTunesPlaylistUpdateQueue(Names[QueueType.iTunesUpdate]);
+                // Gone again, so only the client can open them.
+                Assert.True(Requests.DeleteQueue() && Updates.DeleteQueue());
+                Assert.Equal(ServerResponseType.receiptOK, Send(new DeviceControlItem { ControlMessageType = ControlMessageType.queueNames, QueueNames = Names }).ServerResponseType);
             }
 
             public string Post(DeviceControlItem message)
@@ -91,11 +91,8 @@ namespace WelsaRa.Tests
         {
             using (Session session = new Session(Library()))
             {
-                AmazonSQSClient sqs = new AmazonSQSClient(null, null);
-                foreach (string name in session.Names.Values)
-                {
-                    Assert.Single(sqs.ListQueues(new ListQueuesRequest { QueueNamePrefix = "wm-" + name }).ListQueuesResult.QueueUrl);
-                }
+                Assert.True(session.Requests.IsQueueCreated);
+                Assert.True(session.Updates.IsQueueCreated);
             }
         }
 
@@ -183,10 +180,30 @@ namespace WelsaRa.Tests
                 Assert.Equal(FileDownloadResponse.inprogress, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.fileDownloadRequest, FilePath = Encoded(wanted), FileMD5 = "new", DownloadSize = 5 }).FileDownloadResponse);
                 Assert.Equal(DeleteStatus.inprogress, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.deleteFile, FilePath = Encoded(wanted) }).DeleteStatus);
 
+                // Once its download has answered, the file is no longer in progress.
+                session.File(".wanted.mp3", "-----");
+                session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.downloadRequest, FilePath = Encoded(wanted), URL = new Uri(session.File("wanted.bin", "12345")).AbsoluteUri, DownloadOffset = 0, DownloadSize = 5 });
+                Assert.Equal(DeleteStatus.OK, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.deleteFile, FilePath = Encoded(wanted) }).DeleteStatus);
+
                 ServerResponseItem deleted = session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.deleteFile, FilePath = Encoded(path) });
                 Assert.Equal(ServerResponseType.deleteResponse, deleted.ServerResponseType);
                 Assert.Equal(DeleteStatus.OK, deleted.DeleteStatus);
                 Assert.False(File.Exists(path));
+            }
+        }
+
+        [Fact]
+        public void UpdatePlaylistsAsksForEachPlaylist()
+        {
+            using (Session session = new Session(Library()))
+            {
+                List<KeyValuePair<string, string>> playlists = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Focus", "F1"), new KeyValuePair<string, string>("Road Trip", "R1") };
+                Assert.Equal(ServerResponseType.receiptOK, session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.updatePlaylists, PlaylistAndID = playlists }).ServerResponseType);
+
+                List<ServerRequestItem> requests = new List<ServerRequestItem>();
+                DesktopTests.Until(() => { requests.AddRange(session.Requests.GetMessages().Where(r => r.PlaylistIDAndNames != null && r.PlaylistIDAndNames.Count > 0)); return requests.Count >= 2 ? requests : null; });
+                Assert.All(requests, r => Assert.Equal(ServerRequestType.updatePreferencesRequest, r.ServerRequestType));
+                Assert.Equal(playlists, requests.Select(r => r.PlaylistIDAndNames.Single()).OrderBy(p => p.Key));
             }
         }
 

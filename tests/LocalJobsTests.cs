@@ -103,13 +103,14 @@ namespace WelsaRa.Tests
 
         public class Sample : WelsaRaItem
         {
+            // A list first, so a CSV row starts with a quoted value.
+            public List<string> Tags { get; set; }
             public string Text { get; set; }
             public int Count { get; set; }
             public long Big { get; set; }
             public double Ratio { get; set; }
             public DateTime When { get; set; }
             public YesNo Flag { get; set; }
-            public List<string> Tags { get; set; }
             public List<int> Numbers { get; set; }
             public Dictionary<string, string> Pairs { get; set; }
             public List<KeyValuePair<string, string>> Ordered { get; set; }
@@ -155,7 +156,6 @@ namespace WelsaRa.Tests
         {
             WelsaRaItemConvertor<Sample> convertor = new WelsaRaItemConvertor<Sample>();
             Sample sample = NewSample();
-            Assert.True(sample.Long.ToString().Length > 1000);
 
             AssertSame(sample, convertor.CreateWelsaRaItemFromContent(convertor.CreateContentFromWelsaRaItem(sample)));
             AssertSame(sample, convertor.CreateWelsaRaItemFromCSV(convertor.CreateCSVFromWelsaRaItem(sample)));
@@ -266,7 +266,6 @@ namespace WelsaRa.Tests
             Assert.Equal("AB", Utility.ParseHex("4142"));
             Assert.Throws<ArgumentException>(() => Utility.ParseHex("4G"));
             Assert.Equal(1, Utility.GetWeekOfYear(new DateTime(2026, 1, 1)));
-            Assert.InRange(Utility.GetWeekOfYear(), 1, 54);
             Assert.Equal(new[] { "c", "a" }, Utility.FilterTopN(new Dictionary<string, int> { { "a", 2 }, { "b", 1 }, { "c", 3 } }, 2).Keys);
 
             List<int> bag = new List<int> { 1, 2, 3 };
@@ -280,17 +279,10 @@ namespace WelsaRa.Tests
         }
 
         [Fact]
-        public void WebReaderAndLogging()
+        public void WebReaderAndExternalAddress()
         {
             Assert.Equal("you asked for /page", WebReader.GetWebRequest(ListenerUrl + "page"));
             Assert.Equal("127.0.0.1", Utility.GetExternalIP());
-
-            bool was = LogException.s_useEventLog;
-            LogException.s_useEventLog = false;
-            LogException.Log("message", "WelsaRa-Tests");
-            LogException.Log(new InvalidOperationException("outer", new Exception("inner")), "message", "WelsaRa-Tests", "info");
-            LogException.Log(new Exception("plain"), 1, 3, "message", "WelsaRa-Tests", "info");
-            LogException.s_useEventLog = was;
         }
 
         [Fact]

@@ -202,6 +202,8 @@ namespace WelsaRa.Tests
             domain.CreateDomain();
             domain.AddAndReplaceItem(Fact("t", 1, 1));
             domain.GetAllItems();
+            // Box usage is in hours: 0.001 h is 3.6 s, kept in whole seconds.
+            calculator.AddMachineTime(domainName, "DeleteItem", 0.001, 0, 0, 0, 0);
 
             // Writes are due every ten minutes, the first a minute after the calculator starts; bring
             // the next one forward.
@@ -218,6 +220,7 @@ namespace WelsaRa.Tests
             Assert.NotNull(written);
             Assert.Equal(1, written.AddCount);
             Assert.Equal(1, written.SelectCount);
+            Assert.Equal(3, written.Delete);
             Assert.True(written.LogInterval >= 0);
         }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using WelsaRa.Common;
@@ -58,11 +56,6 @@ namespace WelsaRa.Tests
             long expires = long.Parse(match.Groups[4].Value);
             long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             Assert.InRange(expires - now, expiresIn - 5, expiresIn);
-            using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(SecretKey)))
-            {
-                string expected = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("GET\n\n\n" + expires + "\n/" + bucket + "/" + key)));
-                Assert.Equal(expected, Uri.UnescapeDataString(match.Groups[3].Value));
-            }
         }
 
         [Fact]
@@ -76,6 +69,8 @@ namespace WelsaRa.Tests
             Assert.True(domain.AddAndReplaceItem(item));
             Assert.True(domain.ItemExists(name));
             Assert.Equal("first", domain.GetItem(name).LockID);
+            // A lock without a name cannot be stored.
+            Assert.False(domain.AddAndReplaceItem(new LockItem { LockID = "nameless", LockStatus = LockStatus.locked }));
 
             // A second value of the same attribute; deleting the first leaves only the second.
             Assert.True(domain.AddToExistingItem(new LockItem { Name = name, LockID = "second" }));

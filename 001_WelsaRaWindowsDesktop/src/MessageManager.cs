@@ -764,7 +764,7 @@ namespace WelsaRa.WindowsDesktop
             ServerResponseItem item = new ServerResponseItem();
 
             message.PlaylistAndID.ForEach(playlist => 
-            {});
+            { SeletePlaylist(playlist.Key, playlist.Value); });
 
             item.ServerResponseType = ServerResponseType.receiptOK;
             return item;
@@ -1278,7 +1278,10 @@ namespace WelsaRa.WindowsDesktop
             {
                 if (responseResult.Value.ServerResponseType == ServerResponseType.downloadResponse)
                 {
-                    RemoveDownloadFilePart(responseResult.Value.FilePath.ToString());
+                    if (RemoveDownloadFilePart(responseResult.Value.FilePath.ToString()) == 0)
+                    {
+                        RemoveDownload(responseResult.Value.FilePath);
+                    }
                 }
 
                 m_completedUploadBytes += responseResult.Value.FileSize;

@@ -503,7 +503,7 @@ namespace WelsaRa.WindowsDesktop
                 case (MessageManagerNotificationType.restartMessageManager):
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     // A plain service error restarts the manager and signs in again at once; only
-                    // ServiceNotStarted and ServiceConnectionFailed also set the SQS flag for a 30
+                    // amazonSQSError and serviceConnectionFailed also set the SQS flag for a 30
                     // second wait.
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
                     ShowBallonTip("Music ValviRio encountered an error and must reconnect.", "Uh oh");

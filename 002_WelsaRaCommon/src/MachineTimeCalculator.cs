@@ -280,9 +280,8 @@ namespace WelsaRa.Common
 		
 		private long CalculateSDBTime(double hours)
 		{
-			// Treats the input as hours but multiplies by 60*1000 only. For example, 0.5 becomes
-			// 30000, which is 30000 "ms" stored. The cast to long truncates any fraction.
-			double ret = hours*60.0*1000.0;
+			// Box usage is in hours: 0.5 becomes 1800000 ms. The cast to long truncates any fraction.
+			double ret = hours*60.0*60.0*1000.0;
 			
 			return (long)ret;
 		}

@@ -951,10 +951,14 @@ namespace WelsaRa.Common
 
 			// Look for a quote at the begining, if we see one, lok for the ending
 			int index = 0;
-			if (csv[index].Equals("\""))
+			if (csv[index].Equals('\"'))
 			{
-				// find the end quote, continue
-				endIndex = csv.IndexOf("\",");
+				// find the end quote and the comma after it, as the loop below does
+				endIndex = csv.IndexOf("\",") + 1;
+				if (endIndex == 0)
+				{
+					endIndex = csv.Length;
+				}
 			}
 			else
 			{

@@ -36,7 +36,8 @@ namespace WelsaRa.Forms
         }
 
         /// <summary>
-        /// Asks this thread to show the window; it stays up until the user signs up or closes it.
+        /// Asks this thread to show the window; it stays up until the user signs up or closes it,
+        /// and a request while it is up shows no second one.
         /// </summary>
         public void DisplayWindow(object item)
         {
@@ -59,10 +60,10 @@ namespace WelsaRa.Forms
         {
             if (m_displayWindow && m_window == null)
             {
-                m_displayWindow = false;
                 m_window = CreateWindow();
                 Application.Run(m_window);
                 m_window = null;
+                m_displayWindow = false;
             }
         }
 

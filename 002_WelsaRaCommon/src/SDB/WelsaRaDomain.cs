@@ -2610,6 +2610,7 @@ namespace WelsaRa.Common.SDB
             catch(Exception e)
             {
                 LogException(e, retries, "Method=AddItem");
+                success = false;
             }
 
             if (!success)
