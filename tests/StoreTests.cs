@@ -71,6 +71,8 @@ namespace WelsaRa.Tests
             Assert.Equal("first", domain.GetItem(name).LockID);
             // A lock without a name cannot be stored.
             Assert.False(domain.AddAndReplaceItem(new LockItem { LockID = "nameless", LockStatus = LockStatus.locked }));
+            // Nor can an item go into a domain that was never created.
+            Assert.False(new FactMetaDataDomain(Unique("missing")).AddAndReplaceItem(new FactMetaDataItem { FactSetName = "alpha", NumberOfFacts = 1 }));
 
             // A second value of the same attribute; deleting the first leaves only the second.
             Assert.True(domain.AddToExistingItem(new LockItem { Name = name, LockID = "second" }));

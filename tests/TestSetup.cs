@@ -28,6 +28,8 @@ namespace WelsaRa.Tests
             {
                 if (!s_ready)
                 {
+                    // Opens the X display here, before any thread builds a form: under Mono two threads doing it at once can fail with "Could not open display".
+                    bool unused = System.Windows.Forms.SystemInformation.MenuAccessKeysUnderlined;
                     AwsKeysItem keys = new AwsKeysItem { ProductionKey = "test-access-key", ProductionSecretKey = SecretKey, DebugKey = "debug", DebugSecretKey = "debug" };
                     new WelsaRaFileOperations<AwsKeysItem>().WriteToFile(keys, Path.Combine(Environment.CurrentDirectory, "keys.txt"), "<passphrase>", "<salt>");
                     SDBWorkPool.GetInstance().StartWorkPool();

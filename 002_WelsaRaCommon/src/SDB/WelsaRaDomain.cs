@@ -2583,7 +2583,7 @@ namespace WelsaRa.Common.SDB
                     AddItem addItem = new AddItem(m_simpleDBClient, request);
                     // This blocks until this single put finishes, so callers see the result
                     // immediately.
-                    m_simpleDBWorkPool.AddWorkAndWait(addItem);
+                    success = m_simpleDBWorkPool.AddWorkAndWait(addItem) != null;
                 }
                 else
                 {
@@ -2600,7 +2600,7 @@ namespace WelsaRa.Common.SDB
                 if (retries < m_maxRetries)
                 {
                     retries++;
-                    AddItem(item, replaceable, retries);
+                    success = AddItem(item, replaceable, retries);
                 }
                 else
                 {
