@@ -157,6 +157,10 @@ namespace WelsaRa.Tests
                 Assert.Equal(10, complete.FileSize);
                 Assert.Equal("abc0123456789no", File.ReadAllText(Path.Combine(session.Folder, ".target.mp3")));
 
+                ServerResponseItem limited = session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.downloadRequest, FilePath = Encoded(target), URL = new Uri(source).AbsoluteUri, DownloadOffset = 1, DownloadSize = 4 });
+                Assert.Equal(DownloadStatus.complete, limited.DownloadStatus);
+                Assert.Equal("a012323456789no", File.ReadAllText(Path.Combine(session.Folder, ".target.mp3")));
+
                 ServerResponseItem partial = session.Send(new DeviceControlItem { ControlMessageType = ControlMessageType.downloadRequest, FilePath = Encoded(target), URL = new Uri(source).AbsoluteUri, DownloadOffset = 0, DownloadSize = 15 });
                 Assert.Equal(DownloadStatus.partial, partial.DownloadStatus);
                 Assert.Equal(10, partial.FileSize);

@@ -37,7 +37,7 @@ namespace WelsaRa.WindowsDesktop
 
                     while((IsStop() == false) && (BytesDownloaded < DeviceControlItem.DownloadSize))
                     {
-                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                        bytesRead = responseStream.Read(buffer, 0, (int)Math.Min(buffer.Length, DeviceControlItem.DownloadSize - BytesDownloaded));
 
                         if(bytesRead == 0)
                         {

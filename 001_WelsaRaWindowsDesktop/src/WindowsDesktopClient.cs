@@ -390,7 +390,8 @@ namespace WelsaRa.WindowsDesktop
                 m_facebookID = loginInfo.FacebookID;
                 m_accessToken = loginInfo.AccessToken;
 
-                if (Network.HasInternetConnection())
+                // While the network is down there is no message manager to sign in with.
+                if (m_messageManager != null && Network.HasInternetConnection())
                 {
                     UpdateNotificationStatus("Signing In", false, false);
                     ShowBallonTip("Signing In", "Signing In");
@@ -539,7 +540,8 @@ namespace WelsaRa.WindowsDesktop
                     UpdateNotificationStatus(m_notificationIcon.Text, true, false);
                     break;
                 case (MessageManagerNotificationType.noiTunesLibrary):
-                    UpdateNotificationStatus("Music ValviRio: Can't find your iTunes Library.  Do you have iTunes installed?", false, true);
+                    // The tooltip holds at most 63 characters; the balloon below asks the rest.
+                    UpdateNotificationStatus("Music ValviRio: Can't find your iTunes Library.", false, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     ShowBallonTip("Can't find your iTunes Music Library.  Do you have iTunes installed?", "Uh oh");
                     // A missing library clears both restart flags, since reconnecting would not
@@ -874,13 +876,17 @@ namespace WelsaRa.WindowsDesktop
                     wc.Headers.Add("user-agent", "MusicValviRio/1.3(Windows;)");
                     try
                     {
-                        Stream stream = wc.OpenRead("http://www.tunesync.example");
-                        stream.ReadTimeout = 1000;
-                        int testByte = stream.ReadByte();
-                        stream.Close();
-                        result = testByte >= 0;
+                        using (Stream stream = wc.OpenRead("http://www.tunesync.example"))
+                        {
+                            stream.ReadTimeout = 1000;
+                            int testByte = stream.ReadByte();
+                            result = testByte >= 0;
+                        }
                     }
                     catch (System.Net.WebException)
+                    {
+                    }
+                    catch (IOException)
                     {
                     }
                 }

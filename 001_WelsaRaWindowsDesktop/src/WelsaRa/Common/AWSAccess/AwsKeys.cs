@@ -15,20 +15,26 @@ namespace WelsaRa.Common.AWSAccess
             if(m_keys == null)
             {
                 m_keysSemaphore.WaitOne();
-                if(m_keys == null)
+                try
                 {
-                    WelsaRaFileOperations<AwsKeysItem> fileOperations = new WelsaRaFileOperations<AwsKeysItem>();
-                    // Get Keys from base folder.
-                    string rootFolder = Environment.CurrentDirectory;
-                    rootFolder = Path.Combine(rootFolder, @"keys.txt");
-                    FileInfo fileInfo = new FileInfo(rootFolder);
-                    if (fileInfo.Exists == false)
+                    if(m_keys == null)
                     {
-                        rootFolder = Path.Combine(@"c:\", @"keys.txt");
+                        WelsaRaFileOperations<AwsKeysItem> fileOperations = new WelsaRaFileOperations<AwsKeysItem>();
+                        // Get Keys from base folder.
+                        string rootFolder = Environment.CurrentDirectory;
+                        rootFolder = Path.Combine(rootFolder, @"keys.txt");
+                        FileInfo fileInfo = new FileInfo(rootFolder);
+                        if (fileInfo.Exists == false)
+                        {
+                            rootFolder = Path.Combine(@"c:\", @"keys.txt");
+                        }
+                        m_keys = fileOperations.ReadFromFile(rootFolder, "<key-file-password>", "<key-file-salt>");
                     }
-                    m_keys = fileOperations.ReadFromFile(rootFolder, "<key-file-password>", "<key-file-salt>");
                 }
-                m_keysSemaphore.Release();
+                finally
+                {
+                    m_keysSemaphore.Release();
+                }
             }
             return m_keys;
         }
