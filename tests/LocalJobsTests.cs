@@ -54,6 +54,14 @@ namespace WelsaRa.Tests
             Assert.Empty(pool.GetResults(ids));
 
             Assert.Equal(144, pool.AddWorkAndWait(new Square { Value = 12 }));
+            // Taking every result while a synchronous add still runs leaves that add its wait.
+            int waited = 0;
+            Thread adder = new Thread(() => waited = pool.AddWorkAndWait(new Square { Value = 5 }));
+            adder.Start();
+            while (Square.Running == 0) Thread.Sleep(1);
+            pool.GetResults();
+            Assert.True(adder.Join(5000));
+            Assert.Equal(25, waited);
             pool.AddWork(new Square { Value = 2 });
             pool.WaitToFinish();
             Assert.True(pool.IsWorkDone);
@@ -161,10 +169,13 @@ namespace WelsaRa.Tests
             AssertSame(sample, convertor.CreateWelsaRaItemFromCSV(convertor.CreateCSVFromWelsaRaItem(sample)));
 
             Sample other = NewSample();
-            other.Text = "second";
-            List<Sample> both = convertor.CreateWelsaRaItemsFromCSV(convertor.CreateCSVFromWelsaRaItem(new List<Sample> { sample, other }));
+            other.Text = @"\\server\share";
+            string csv = convertor.CreateCSVFromWelsaRaItem(new List<Sample> { sample, other });
+            List<Sample> both = convertor.CreateWelsaRaItemsFromCSV(csv);
             AssertSame(sample, both[0]);
-            Assert.Equal("second", both[1].Text);
+            Assert.Equal(@"\\server\share", both[1].Text);
+            Assert.Equal(2, convertor.CreateWelsaRaItemsFromCSV(csv + Environment.NewLine).Count);
+            Assert.Contains("Count", convertor.GetPropertyNames(sample));
 
             Assert.Equal("plain", WelsaRaItemConvertor<Sample>.Escape("plain"));
             Assert.Equal("\"a\\,b\"", WelsaRaItemConvertor<Sample>.Escape("a,b"));
@@ -194,6 +205,12 @@ namespace WelsaRa.Tests
             AssertSame(NewSample(), files.ReadFromFile(secret, "pass phrase", "salty salt"));
             Assert.Null(files.ReadFromFile(secret, "wrong phrase", "salty salt"));
             Assert.Null(files.ReadFromFile(Path.Combine(folder, "missing.txt")));
+
+            // A bare file name is written in the working folder.
+            string bare = Unique("bare") + ".txt";
+            Assert.True(files.WriteToFile(NewSample(), bare));
+            AssertSame(NewSample(), files.ReadFromFile(bare));
+            File.Delete(bare);
         }
 
         [Fact]
@@ -276,6 +293,16 @@ namespace WelsaRa.Tests
             Assert.Equal(1.2f, Utility.ConvertVersionToFloat("1.2.3", "a@b.c", "d"));
             Assert.Equal(0f, Utility.ConvertVersionToFloat("", "a@b.c", "d"));
             Assert.Equal(0f, Utility.ConvertVersionToFloat("x.y", null, null));
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5f, Utility.ConvertVersionToFloat("1.5", "a@b.c", "d"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

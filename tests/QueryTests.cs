@@ -63,6 +63,15 @@ namespace WelsaRa.Tests
             Assert.Equal(new[] { 2, 3 }, Facts(domain.GetItemsBetween("StartOfInterval", Day.AddDays(2), Day.AddDays(3), null, true)));
             Assert.Equal(new[] { 1, 2 }, Facts(domain.GetItemsBetween("StartOfInterval", "EndOfInterval", Day.AddDays(1), Day.AddDays(2).AddHours(1), null, true)));
 
+            // Sorted results follow the property, not the item names.
+            FactMetaDataItem late = Fact("s", 5, 5), early = Fact("s", 6, 1);
+            late.Name = "a-late";
+            early.Name = "b-early";
+            FactMetaDataDomain named = Filled(late, early);
+            Assert.Equal(new[] { 6, 5 }, named.GetItemsGreaterThen("StartOfInterval", Day, null, true).Select(i => i.NumberOfFacts));
+            Assert.Equal(new[] { 6, 5 }, named.GetItemsLessThen("StartOfInterval", Day.AddDays(9), null, true, false).Select(i => i.NumberOfFacts));
+            Assert.Equal(new[] { 6, 5 }, named.GetItemsBetween("StartOfInterval", Day, Day.AddDays(9), null, true).Select(i => i.NumberOfFacts));
+
             DateTime now = DateTime.UtcNow;
             Assert.Equal(4, domain.GetItemsModifiedAfter(now.AddMinutes(-5)).Count);
             Assert.Empty(domain.GetItemsModifiedBefore(now.AddMinutes(-5)));
@@ -134,8 +143,11 @@ namespace WelsaRa.Tests
             Assert.Equal(new[] { 1, 2, 3 }, Facts(domain.GetItemsGreaterThen("StartOfInterval", Day)));
             Assert.Equal(new[] { 1, 3 }, Facts(domain.GetItemsMatching(new FactMetaDataItem { FactSetName = "east" })));
             Assert.Equal(3, domain.GetCount());
-            // A like-item outside the shard list is read from the one domain it maps to.
-            Assert.Equal(new[] { 4 }, Facts(domain.GetItemsLessThen("StartOfInterval", Day.AddDays(9), new FactMetaDataItem { FactSetName = "other" }, false, true)));
+            // Date queries read every shard unless the like-item names one.
+            Assert.Equal(new[] { 1, 2, 3 }, Facts(domain.GetItemsLessThen("StartOfInterval", Day.AddDays(9), null, false, true)));
+            Assert.Equal(new[] { 1, 2, 3 }, Facts(domain.GetItemsBetween("StartOfInterval", Day, Day.AddDays(9), null, false)));
+            Assert.Equal(new[] { 1, 2, 3 }, Facts(domain.GetItemsBetween("StartOfInterval", "EndOfInterval", Day, Day.AddDays(9), null, false)));
+            Assert.Equal(new[] { 1, 3 }, Facts(domain.GetItemsLessThen("StartOfInterval", Day.AddDays(9), new FactMetaDataItem { FactSetName = "east" }, false, true)));
         }
 
         public class Tags : MultiItem<string>
@@ -200,8 +212,17 @@ namespace WelsaRa.Tests
             string domainName = Unique("timed").Replace("-", "");
             FactMetaDataDomain domain = new FactMetaDataDomain(domainName);
             domain.CreateDomain();
-            domain.AddAndReplaceItem(Fact("t", 1, 1));
-            domain.GetAllItems();
+            // Box usage comes as dotted text whatever the culture of the threads that read it.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                domain.AddAndReplaceItem(Fact("t", 1, 1));
+                domain.GetAllItems();
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             // Box usage is in hours: 0.001 h is 3.6 s, kept in whole seconds.
             calculator.AddMachineTime(domainName, "DeleteItem", 0.001, 0, 0, 0, 0);
 
@@ -219,6 +240,8 @@ namespace WelsaRa.Tests
 
             Assert.NotNull(written);
             Assert.Equal(1, written.AddCount);
+            Assert.Equal(0, written.Add);
+            Assert.Equal(0, written.Select);
             Assert.Equal(1, written.SelectCount);
             Assert.Equal(3, written.Delete);
             Assert.True(written.LogInterval >= 0);

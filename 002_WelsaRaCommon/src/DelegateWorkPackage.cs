@@ -21,10 +21,11 @@ namespace WelsaRa.Common
         protected override List<string> StartWork()
         {
             // With no subscriber the package returns null rather than an empty list.
-            if (DelegateWork != null)
+            WorkDelegate delegateWork = DelegateWork;
+            if (delegateWork != null)
             {
                 // With several subscribers only the last handler's list is returned.
-                return DelegateWork(null, null);
+                return delegateWork(null, null);
             }
 
             return null;

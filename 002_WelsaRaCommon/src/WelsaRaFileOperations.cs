@@ -164,7 +164,7 @@ namespace WelsaRa.Common
 
         private FileInfo CreateFilePath(string filePath, bool overwrite)
         {
-            string dirPath = Path.GetDirectoryName(filePath);
+            string dirPath = Path.GetDirectoryName(Path.GetFullPath(filePath));
             DirectoryInfo dir = new DirectoryInfo(dirPath);
             if (!dir.Exists)
             {

@@ -105,7 +105,7 @@ namespace WelsaRa.Common
 			foreach (PropertyInfo attrInfo in info)
 			{
 				if (m_reservedWords.Contains(attrInfo.Name)) continue;
-				string sValue = (string)attrInfo.GetValue(item, null);
+				string sValue = Convert.ToString(attrInfo.GetValue(item, null));
 				if (sValue == null || sValue == string.Empty || sValue.Equals("")) continue;
 				returnValue.Add(attrInfo.Name);
 			}
@@ -886,8 +886,8 @@ namespace WelsaRa.Common
 		}
 
 		/// <summary>
-		/// Each line after the header becomes one item, including an empty final line. Items are
-		/// filled column by column.
+		/// Each line after the header becomes one item; an empty line, such as the one after a
+		/// final newline, holds none. Items are filled column by column.
 		/// </summary>
 		public List<TItem> CreateWelsaRaItemsFromCSV(string csv)
 		{
@@ -903,6 +903,7 @@ namespace WelsaRa.Common
 			List<List<string>> rowValues = new List<List<string>>();
 			for (int i = 1; i < rows.Length; i++)
 			{
+				if (rows[i].Length == 0) continue;
 				rowValues.Add(GetCSVValues(rows[i]));
 				TItem item = new TItem();
 				returnValue.Add(item);
@@ -1031,11 +1032,13 @@ namespace WelsaRa.Common
 		}
 
 		/// <summary>
-		/// For example, a,b becomes "a\,b", and say "hi" becomes "say ""hi""". Unescape reverses
-		/// the doubled quotes and the backslash-commas.
+		/// For example, a,b becomes "a\,b", a\b becomes a\\b, and say "hi" becomes "say ""hi""".
+		/// Unescape reverses the doubled quotes, the backslash-commas and the doubled backslashes.
 		/// </summary>
 		public static string Escape(string value)
 		{
+			// Backslashes are doubled first, so the escapes added below stay single.
+			value = value.Replace("\\", "\\\\");
 			if (value.Contains("\""))
 			{
 				// replace " with ""
@@ -1055,7 +1058,6 @@ namespace WelsaRa.Common
 				value = value.Replace(",", "\\,");
 				value = string.Format("\"{0}\"", value);
 			}
-			value.Replace("\\", "\\\\");
 			return value;
 		}
 

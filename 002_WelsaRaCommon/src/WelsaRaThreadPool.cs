@@ -53,9 +53,8 @@ namespace WelsaRa.Common
             for (int i = 0; i < m_poolSize; i++)
             {
                 // Checked without the mutex first, then checked again under it because another
-                // caller may take the slot in between. The loop stops at the first slot that
-                // looked free even if that recheck fails, so the result can be null while other
-                // slots are free.
+                // caller may take the slot in between. When that recheck fails the loop goes on
+                // to the next slot.
                 if (m_availableThreads[i] != null)
                 {
                     m_availableThreadLock.WaitOne();
@@ -73,7 +72,10 @@ namespace WelsaRa.Common
 
                     m_availableThreadLock.ReleaseMutex();
 
-                    break;
+                    if (thread != null)
+                    {
+                        break;
+                    }
                 }
             }
 

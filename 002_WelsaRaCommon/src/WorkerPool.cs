@@ -196,14 +196,20 @@ namespace WelsaRa.Common
                 results = m_results;
                 m_results = new Dictionary<int, T>();
             }
-            // clean out the sync locks, the sync locks are used in the method above to
-            // wait for work to finish, if the results were already retrieved using this
-            // method then the sync wait doesn't have to be done and all of the threads should
-            // be done, if this is not cleared out in some call chains there would be a memory
-            // leak.
+            // clean out the sync locks of the work whose results were retrieved here, that work
+            // is done and its waiters are released; the locks of work still running stay, so
+            // their waiters are released when it finishes.
             lock(m_syncLock)
             {
-                m_syncLocks = new Dictionary<int, Semaphore>();
+                foreach (int workID in results.Keys)
+                {
+                    Semaphore sync;
+                    if (m_syncLocks.TryGetValue(workID, out sync))
+                    {
+                        m_syncLocks.Remove(workID);
+                        sync.Release();
+                    }
+                }
             }
 
             return results;
@@ -373,11 +379,15 @@ namespace WelsaRa.Common
 
                 result = true;
                 // Work counts as done only when nothing is queued and no pooled thread is running.
-                if(m_workPackages.Count > 0
-                    || 
-                   m_threadPool.RunningThreadsCount > 0)
+                // Run hands queued work on under the same lock, so none is missed in between.
+                lock(m_workPackagesLock)
                 {
-                    result = false;
+                    if(m_workPackages.Count > 0
+                        || 
+                       m_threadPool.RunningThreadsCount > 0)
+                    {
+                        result = false;
+                    }
                 }
 
                 return result;

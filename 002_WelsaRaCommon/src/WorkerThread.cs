@@ -12,9 +12,11 @@ namespace WelsaRa.Common
 
         public override void Stop()
         {
-            if (WorkPackage != null)
+            // Read once, since the thread may clear it when its work ends.
+            WorkPackage<T> workPackage = WorkPackage;
+            if (workPackage != null)
             {
-                WorkPackage.Stop();
+                workPackage.Stop();
             }
 
             base.Stop();

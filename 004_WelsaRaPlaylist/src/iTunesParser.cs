@@ -167,19 +167,22 @@ namespace WelsaRa.Playlist
                     // "Rock+%26+Roll" becomes "Rock & Roll". Dot runs are collapsed with "..."
                     // first: "A...B" becomes "A B", but "A .B" the other way round. "A....B" still
                     // ends as "A .B".
-                    playlist.PlaylistName = HttpUtility.UrlDecode( playlist.PlaylistName );
-                    if (playlist.PlaylistName.Contains("..."))
+                    if (playlist != null && playlist.PlaylistName != null)
                     {
-                        playlist.PlaylistName = playlist.PlaylistName.Replace("...", " ");
+                        playlist.PlaylistName = HttpUtility.UrlDecode( playlist.PlaylistName );
+                        if (playlist.PlaylistName.Contains("..."))
+                        {
+                            playlist.PlaylistName = playlist.PlaylistName.Replace("...", " ");
+                        }
+                        if (playlist.PlaylistName.Contains(".."))
+                        {
+                            playlist.PlaylistName = playlist.PlaylistName.Replace("..", " ");
+                        }
                     }
-                    if (playlist.PlaylistName.Contains(".."))
-                    {
-                        playlist.PlaylistName = playlist.PlaylistName.Replace("..", " ");
-                    }
-                    // Playlists with an empty name are dropped. NumberOfTracks is set from the
-                    // parsed track IDs; a playlist with no items keeps whatever GetPlaylist left
-                    // there.
-                    if( playlist != null && playlist.PlaylistName != string.Empty )
+                    // Playlists without a name, or with an empty one, are dropped. NumberOfTracks
+                    // is set from the parsed track IDs; a playlist with no items keeps whatever
+                    // GetPlaylist left there.
+                    if( playlist != null && !string.IsNullOrEmpty(playlist.PlaylistName) )
                     {
                         if (playlist.TrackID != null)
                         {

@@ -25,30 +25,34 @@ namespace WelsaRa.Common.AWSAccess
             {
                 m_keysSemaphore.WaitOne();
 
-                // A second caller that waited on the semaphore finds the keys already loaded and
-                // skips reading the file.
-                if (m_keys == null)
+                try
                 {
-                    WelsaRaFileOperations<AwsKeysItem> fileOperations = new WelsaRaFileOperations<AwsKeysItem>();
+                    // A second caller that waited on the semaphore finds the keys already loaded and
+                    // skips reading the file.
+                    if (m_keys == null)
+                    {
+                        WelsaRaFileOperations<AwsKeysItem> fileOperations = new WelsaRaFileOperations<AwsKeysItem>();
 
-                    // The working directory is tried first; the root of drive C is the fallback
-                    // when no keys file sits there.
-                    string fileName = Environment.CurrentDirectory;
-		    fileName = Path.Combine(fileName, "keys.txt");
-		    FileInfo info = new FileInfo(fileName);
-		    if (info.Exists == false)
-		    	{
-                    	fileName = Path.Combine("c:\\", "keys.txt");
-			}
+                        // The working directory is tried first; the root of drive C is the fallback
+                        // when no keys file sits there.
+                        string fileName = Environment.CurrentDirectory;
+			    fileName = Path.Combine(fileName, "keys.txt");
+			    FileInfo info = new FileInfo(fileName);
+			    if (info.Exists == false)
+			    	{
+                        	fileName = Path.Combine("c:\\", "keys.txt");
+				}
 
-                    // The file must have been written with the same passphrase and salt, or it
-                    // cannot be read back.
-                    m_keys = fileOperations.ReadFromFile(fileName, Passphrase, Salt); 
+                        // The file must have been written with the same passphrase and salt, or it
+                        // cannot be read back.
+                        m_keys = fileOperations.ReadFromFile(fileName, Passphrase, Salt); 
+                    }
                 }
-
-                // If ReadFromFile throws, the semaphore is not released and later callers block on
-                // WaitOne.
-                m_keysSemaphore.Release();
+                finally
+                {
+                    // Released even if reading throws, so later callers do not block on WaitOne.
+                    m_keysSemaphore.Release();
+                }
             }
 
             return m_keys;

@@ -32,6 +32,10 @@ namespace WelsaRa.Common.S3
 					{
 						success = true;
 					}
+					else
+					{
+						retries++;
+					}
 				}
 				catch (System.Exception e)
 				{

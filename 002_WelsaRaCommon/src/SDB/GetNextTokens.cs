@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Amazon.SimpleDB.Model;
 using Amazon.SimpleDB;
@@ -56,7 +57,7 @@ namespace WelsaRa.Common.SDB
             // Check for count only
             //
             if ((responses.SelectResult != null) &&
-                (responses.SelectResult.Item != null) &&
+                responses.SelectResult.IsSetItem() &&
                 (responses.SelectResult.Item[0].Attribute != null) &&
                 (Int32.Parse(responses.SelectResult.Item[0].Attribute[0].Value) > 0))
             {
@@ -141,8 +142,8 @@ namespace WelsaRa.Common.SDB
                     {
                         // Box usage arrives as text and is summed numerically, e.g. "0.0000219" +
                         // "0.0000137" gives 0.0000356.
-                        double usageSum = double.Parse(responses.ResponseMetadata.BoxUsage) + double.Parse(response.ResponseMetadata.BoxUsage);
-                        responses.ResponseMetadata.BoxUsage = usageSum.ToString();
+                        double usageSum = double.Parse(responses.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture) + double.Parse(response.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture);
+                        responses.ResponseMetadata.BoxUsage = usageSum.ToString(CultureInfo.InvariantCulture);
                     }
                 }
                 else

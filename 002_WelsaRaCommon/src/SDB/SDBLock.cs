@@ -159,14 +159,12 @@ namespace WelsaRa.Common.SDB
 
                 if (pendingLock != null)
                 {
-                    lockItem.LockID = pendingLock.LockID;
-                    lockItem.LockName = pendingLock.LockName;
-    
-                    TLockItem lockedItem =  this.Acquire(lockItem);
+                    // The waiter acquires under its own ID; the caller's item keeps the caller's.
+                    TLockItem lockedItem =  this.Acquire(pendingLock);
 
                     if (lockedItem != null)
                     {
-                        if (lockedItem.LockID.Equals(lockItem.LockID))
+                        if (lockedItem.LockID.Equals(pendingLock.LockID))
                         {
                             m_pendingLockDomain.DeleteItem(pendingLock.LockID);
                         }

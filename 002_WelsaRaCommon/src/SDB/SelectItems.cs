@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using WelsaRa.Common.AWSAccess;
 using Amazon.SimpleDB.Model;
 using Amazon.SimpleDB;
@@ -121,9 +122,9 @@ namespace WelsaRa.Common.SDB
                     {
                         // Box usage is kept as text, so the total is parsed, added and written
                         // back as a string on each page.
-                        double totalBoxUsage = double.Parse(responses.ResponseMetadata.BoxUsage) +
-                            double.Parse(response.ResponseMetadata.BoxUsage);
-                        responses.ResponseMetadata.BoxUsage = totalBoxUsage.ToString();
+                        double totalBoxUsage = double.Parse(responses.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture) +
+                            double.Parse(response.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture);
+                        responses.ResponseMetadata.BoxUsage = totalBoxUsage.ToString(CultureInfo.InvariantCulture);
                     }
                 }
                 else

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 
 using System.Net;
@@ -48,7 +49,7 @@ namespace WelsaRa.Common.SDB
                     {
                         DateTime endTime = DateTime.Now;
 
-                        MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, (double)(m_totalMachineTime + (double)Double.Parse(response.ResponseMetadata.BoxUsage)), (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, response.NextTokenCount);
+                        MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, (double)(m_totalMachineTime + (double)Double.Parse(response.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture)), (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, response.NextTokenCount);
                     }
                 }
 
@@ -56,18 +57,12 @@ namespace WelsaRa.Common.SDB
             }
             catch (AmazonSimpleDBException ex)
             {
-                // LogException already adds ex.BoxUsage to m_totalMachineTime, and the line below
-                // adds it again.
+                // LogException adds ex.BoxUsage to m_totalMachineTime.
                 LogException(ex, m_retries);
 
                 if (m_retries < m_maxRetries)
                 {
                     m_retries++;
-
-                    if (!String.IsNullOrEmpty(ex.BoxUsage))
-                    {
-                        m_totalMachineTime = m_totalMachineTime + Double.Parse(ex.BoxUsage);
-                    }
 
                     // A random pause of 0 to 1999 ms spreads out retries from concurrent workers.
                     Random random = new Random();
@@ -121,7 +116,7 @@ namespace WelsaRa.Common.SDB
 
                 if (!String.IsNullOrEmpty(sdbe.BoxUsage))
                 {
-                    m_totalMachineTime = m_totalMachineTime + Double.Parse(sdbe.BoxUsage);
+                    m_totalMachineTime = m_totalMachineTime + Double.Parse(sdbe.BoxUsage, CultureInfo.InvariantCulture);
                 }
             }
             Utilities.LogException.Log(e, retries, m_maxRetries, eventSource, m_operationName, m_domainName);

@@ -506,7 +506,7 @@ namespace WelsaRa.Common.SDB
                 else
                 {
                     // The items are only in one shard, we can get the results in a batch select.
-                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsGreaterThenRequest(GetFullShardedDomainName(shardName), propertyName, date, likeItem, false), DomainName);
+                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsGreaterThenRequest(GetFullShardedDomainName(shardName), propertyName, date, likeItem, sort), DomainName);
 
                     // A single shard answers in one request, so there is nothing to merge or
                     // re-sort.
@@ -516,7 +516,7 @@ namespace WelsaRa.Common.SDB
             else
             {
                 // The items are only in one shard, we can get the results in a batch select.
-                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsGreaterThenRequest(DomainName, propertyName, date, likeItem, false), DomainName);
+                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsGreaterThenRequest(DomainName, propertyName, date, likeItem, sort), DomainName);
 
                 items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
             }
@@ -561,7 +561,7 @@ namespace WelsaRa.Common.SDB
             if (IsSharded)
             {
                 String shardName = GetShardedDomain(likeItem);
-                if (m_shardNames.Contains(shardName))
+                if (!m_shardNames.Contains(shardName))
                 {
                     List<String> shards = GetShardedDomains();
 
@@ -583,7 +583,7 @@ namespace WelsaRa.Common.SDB
                 }
                 else
                 {
-                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsLessThenRequest(GetFullShardedDomainName(shardName), propertyName, date, likeItem, false, consistentRead), DomainName);
+                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsLessThenRequest(GetFullShardedDomainName(shardName), propertyName, date, likeItem, sort, consistentRead), DomainName);
 
                     items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
                 }
@@ -591,7 +591,7 @@ namespace WelsaRa.Common.SDB
             else
             {
                 // The items are only in one shard, we can get the results in a batch select.
-                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsLessThenRequest(DomainName, propertyName, date, likeItem, false, consistentRead), DomainName);
+                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsLessThenRequest(DomainName, propertyName, date, likeItem, sort, consistentRead), DomainName);
 
                 items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
             }
@@ -614,7 +614,7 @@ namespace WelsaRa.Common.SDB
             if (IsSharded)
             {
                 String shardName = GetShardedDomain(likeItem);
-                if (m_shardNames.Contains(shardName))
+                if (!m_shardNames.Contains(shardName))
                 {
                     List<String> shards = GetShardedDomains();
 
@@ -637,7 +637,7 @@ namespace WelsaRa.Common.SDB
                 else
                 {
                     // The items are only in one shard, we can get the results in a batch select.
-                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsBetweenRequest(GetFullShardedDomainName(shardName), propertyName, startDate, endDate, likeItem, false), DomainName);
+                    SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsBetweenRequest(GetFullShardedDomainName(shardName), propertyName, startDate, endDate, likeItem, sort), DomainName);
 
                     items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
                 }
@@ -645,7 +645,7 @@ namespace WelsaRa.Common.SDB
             else
             {
                 // The items are only in one shard, we can get the results in a batch select.
-                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsBetweenRequest(DomainName, propertyName, startDate, endDate, likeItem, false), DomainName);
+                SelectItems selectItem = new SelectItems(m_simpleDBClient, GetItemsBetweenRequest(DomainName, propertyName, startDate, endDate, likeItem, sort), DomainName);
 
                 items = ProcessSelectResponse((SelectResponse)m_simpleDBWorkPool.AddWorkAndWait(selectItem));
             }
@@ -669,7 +669,7 @@ namespace WelsaRa.Common.SDB
             if (IsSharded)
             {
                 String shardName = GetShardedDomain(likeItem);
-                if (m_shardNames.Contains(shardName))
+                if (!m_shardNames.Contains(shardName))
                 {
                     List<String> shards = GetShardedDomains();
 
@@ -1908,6 +1908,7 @@ namespace WelsaRa.Common.SDB
                             GetAttributesRequest request = new GetAttributesRequest();
                             request.DomainName = GetFullShardedDomainName(domainShard);
                             request.ItemName = queryItem.Name;
+                            request.ConsistentRead = consistentRead;
 
                             GetItem getItem = new GetItem(m_simpleDBClient, request);
                             getItem.ItemName = queryItem.Name;

@@ -44,8 +44,8 @@ namespace WelsaRa.Common.SQS
         }
 
 		/// <summary>
-		/// Calls the service on every read; it matches by name prefix, so any queue whose name
-		/// starts with this one also counts as created.
+		/// Calls the service on every read; the service lists queues by name prefix, so only a
+		/// listed queue whose name is this one's counts.
 		/// </summary>
 		public bool IsQueueCreated
 		{
@@ -59,7 +59,7 @@ namespace WelsaRa.Common.SQS
 
 				if (response.IsSetListQueuesResult())
 				{
-					returnValue = (response.ListQueuesResult.QueueUrl.Count > 0);
+					returnValue = response.ListQueuesResult.QueueUrl.Exists(url => url.EndsWith("/" + m_queueName));
 				}
 
 				return returnValue;

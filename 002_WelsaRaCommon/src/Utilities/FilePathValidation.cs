@@ -7,12 +7,6 @@ namespace WelsaRa.Common.Utilities
     {
         public static string StripInvalidCharacters(string filename)
         {
-            // Trailing dots are removed first, e.g. "report.." becomes "report".
-            while (filename.EndsWith("."))
-            {
-                filename = filename.Remove(filename.Length - 1);
-            }
-
             char[] invalidFilenameChars = Path.GetInvalidFileNameChars();
 
             // The scan runs first so the replace loop is skipped for names that need no change.
@@ -23,6 +17,12 @@ namespace WelsaRa.Common.Utilities
                 {
                     filename = filename.Replace(invalidFilenameChar.ToString(), "");
                 }
+            }
+
+            // Trailing dots are removed last, e.g. "report.." and "report.?" become "report".
+            while (filename.EndsWith("."))
+            {
+                filename = filename.Remove(filename.Length - 1);
             }
 
             return filename;

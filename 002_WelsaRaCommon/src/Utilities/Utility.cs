@@ -116,17 +116,17 @@ namespace WelsaRa.Common.Utilities
                 try
                 {
                     // Cutting at a second dot makes "1.2.3" parse as 1.2, and "1.10" and "1.1"
-                    // both give 1.1. Parsing uses the current culture's number format.
+                    // both give 1.1. The dot is read as the decimal point in every culture.
                     var firstDotPos = version.IndexOf(".");
                     var secondDotPos = version.IndexOf(".", firstDotPos + 1);
                     if (secondDotPos > 0)
                     {
                         var versionWOExtraDot = version.Remove(secondDotPos);
-                        versionFloat = float.Parse(versionWOExtraDot);
+                        versionFloat = float.Parse(versionWOExtraDot, CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        versionFloat = float.Parse(version);
+                        versionFloat = float.Parse(version, CultureInfo.InvariantCulture);
                     }
                 }
                 catch (Exception exception)
@@ -283,7 +283,7 @@ namespace WelsaRa.Common.Utilities
             var wasSuccessful = false;
             var repeat = 0;
 
-            // Gives up and returns false after 20 attempts that threw.
+            // Gives up and returns false after 20 failed attempts, thrown or answered with another status.
             while (!wasSuccessful && repeat < 20)
             {
                 try
@@ -292,6 +292,10 @@ namespace WelsaRa.Common.Utilities
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         wasSuccessful = true;
+                    }
+                    else
+                    {
+                        repeat++;
                     }
                 }
                 catch (Exception ex)
