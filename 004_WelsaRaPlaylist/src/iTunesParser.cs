@@ -45,7 +45,7 @@ namespace WelsaRa.Playlist
         /// Reads only the Tracks section and stops; returns null when it is absent. The reader is
         /// closed on return.
         /// </summary>
-        public List<iTunesPlaylistTrackItem> GetTracksByPersistentID(XmlReader xml, List<string> persistenIDs)
+        public List<iTunesPlaylistTrackItem> GetTracksByPersistentID(XmlReader xml, List<string> persistentIDs)
         {
             List<iTunesPlaylistTrackItem> tracks = null;
             bool endOfReader = false;
@@ -55,7 +55,7 @@ namespace WelsaRa.Playlist
                 switch (xml.Value)
                 {
                     case "Tracks":
-                        tracks = GetTracks(xml, persistenIDs);
+                        tracks = GetTracks(xml, persistentIDs);
                         endOfReader = true;
                         break;
                 }
@@ -317,7 +317,7 @@ namespace WelsaRa.Playlist
             return trackItems;
         }
 
-        private List<iTunesPlaylistTrackItem> GetTracks(XmlReader xml, List<string> persistenIDs)
+        private List<iTunesPlaylistTrackItem> GetTracks(XmlReader xml, List<string> persistentIDs)
         {
             var trackItems = new List<iTunesPlaylistTrackItem>();
             while (xml.NodeType != XmlNodeType.Element && !xml.EOF)
@@ -336,8 +336,8 @@ namespace WelsaRa.Playlist
                     iTunesPlaylistTrackItem itemTrack = GetTrack(xml);
                     if (itemTrack != null && itemTrack.PersistentID != string.Empty)
                     {
-                        // persistenIDs must not be null here.
-                        if (persistenIDs.Contains(itemTrack.PersistentID))
+                        // persistentIDs must not be null here.
+                        if (persistentIDs.Contains(itemTrack.PersistentID))
                         {
                             trackItems.Add(itemTrack);
                         }
@@ -464,7 +464,6 @@ namespace WelsaRa.Playlist
                             }
                             else if (attribute.Equals("Location"))
                             {
-                                attribute = "Location";
                                 if (value.Contains("file://localhost//"))
                                 {
                                     value = System.Uri.UnescapeDataString(value);

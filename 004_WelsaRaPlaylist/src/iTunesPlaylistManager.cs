@@ -109,8 +109,8 @@ namespace WelsaRa.Playlist
             itemChanges[1] = changedPlaylists;
             itemChanges[2] = removedPlaylists;
 
-            var iTunesPlaylistByLibrary = new Dictionary<string, iTunesPlaylistItem>();
-            var controlledPlaylist2ByLibrary = new Dictionary<string, iTunesPlaylistItem>();
+            var iTunesPlaylistByPersistentID = new Dictionary<string, iTunesPlaylistItem>();
+            var controlledPlaylistByPersistentID = new Dictionary<string, iTunesPlaylistItem>();
 
             iTunesPlaylist.ForEach(
                 item =>
@@ -119,7 +119,7 @@ namespace WelsaRa.Playlist
                     // skip it, so it is never reported.
                     if (!item.PlaylistName.Equals("Library"))
                     {
-                        iTunesPlaylistByLibrary.Add(item.PlaylistPersistentID, item);
+                        iTunesPlaylistByPersistentID.Add(item.PlaylistPersistentID, item);
                     }
                 });
 
@@ -129,9 +129,9 @@ namespace WelsaRa.Playlist
                     if ( !item.PlaylistName.Equals("Library") && 
                         !item.PlaylistName.Equals("Music"))
                     {
-                        controlledPlaylist2ByLibrary.Add( item.PlaylistPersistentID, item );
+                        controlledPlaylistByPersistentID.Add( item.PlaylistPersistentID, item );
                         iTunesPlaylistItem libraryPlaylist = null;
-                        if (iTunesPlaylistByLibrary.TryGetValue(item.PlaylistPersistentID, out libraryPlaylist))
+                        if (iTunesPlaylistByPersistentID.TryGetValue(item.PlaylistPersistentID, out libraryPlaylist))
                         {
                             // Count is compared first; the IDs themselves are checked only when
                             // count and name both match.
@@ -175,13 +175,13 @@ namespace WelsaRa.Playlist
                     }
                 });
 
-            // Must run after the control loop, which fills controlledPlaylist2ByLibrary.
+            // Must run after the control loop, which fills controlledPlaylistByPersistentID.
             iTunesPlaylist.ForEach(
                 item =>
                 {
                     if (!item.PlaylistName.Equals("Library") && 
                         !item.PlaylistName.Equals("Music") &&
-                        !controlledPlaylist2ByLibrary.ContainsKey(item.PlaylistPersistentID))
+                        !controlledPlaylistByPersistentID.ContainsKey(item.PlaylistPersistentID))
                     {
                         newPlaylists.Add(item);
                     }
@@ -243,14 +243,14 @@ namespace WelsaRa.Playlist
             string pl2MusicPersistentID = string.Empty;
             if ( playlist1.Count == playlist2.Count )
             {
-                var playlist1ByLibrary = new Dictionary<string, iTunesPlaylistItem>();
-                var playlist2ByLibrary = new Dictionary<string, iTunesPlaylistItem>();
+                var playlist1ByPersistentID = new Dictionary<string, iTunesPlaylistItem>();
+                var playlist2ByPersistentID = new Dictionary<string, iTunesPlaylistItem>();
                 playlist1.ForEach(
                     item =>
                     {
                         if (!item.PlaylistName.Equals("Library"))
                         {
-                            playlist1ByLibrary.Add(item.PlaylistPersistentID, item);
+                            playlist1ByPersistentID.Add(item.PlaylistPersistentID, item);
                         }
                         if (item.PlaylistName.Equals("Music"))
                         {
@@ -263,9 +263,9 @@ namespace WelsaRa.Playlist
                     {
                         if (!item.PlaylistName.Equals("Library"))
                         {
-                            playlist2ByLibrary.Add(item.PlaylistPersistentID, item);
+                            playlist2ByPersistentID.Add(item.PlaylistPersistentID, item);
                             iTunesPlaylistItem plItem = null;
-                            if (playlist1ByLibrary.TryGetValue(item.PlaylistPersistentID, out plItem))
+                            if (playlist1ByPersistentID.TryGetValue(item.PlaylistPersistentID, out plItem))
                             {
                                 if (!item.PlaylistName.Equals(plItem.PlaylistName))
                                 {
@@ -284,7 +284,7 @@ namespace WelsaRa.Playlist
                     });
 
                 // Music is compared by track count only; its IDs are skipped in the loop below.
-                if (playlist1ByLibrary[pl1MusicPersistentID].NumberOfTracks == playlist2ByLibrary[pl2MusicPersistentID].NumberOfTracks)
+                if (playlist1ByPersistentID[pl1MusicPersistentID].NumberOfTracks == playlist2ByPersistentID[pl2MusicPersistentID].NumberOfTracks)
                 {
                     playlist1.ForEach(
                         item =>
@@ -293,7 +293,7 @@ namespace WelsaRa.Playlist
                                 {
                                     if (!item.PlaylistName.Equals("Library"))
                                     {
-                                        if (!playlist2ByLibrary.ContainsKey(item.PlaylistPersistentID))
+                                        if (!playlist2ByPersistentID.ContainsKey(item.PlaylistPersistentID))
                                         {
                                             playlistsDifferent = true;
                                         }
@@ -301,8 +301,8 @@ namespace WelsaRa.Playlist
                                         {
                                             // Count is tested first, so AreTracksDifferent only
                                             // runs when the counts match.
-                                            if ((item.NumberOfTracks != playlist2ByLibrary[item.PlaylistPersistentID].NumberOfTracks) ||
-                                                    AreTracksDifferent(item.TrackID, playlist2ByLibrary[item.PlaylistPersistentID].TrackID))
+                                            if ((item.NumberOfTracks != playlist2ByPersistentID[item.PlaylistPersistentID].NumberOfTracks) ||
+                                                    AreTracksDifferent(item.TrackID, playlist2ByPersistentID[item.PlaylistPersistentID].TrackID))
                                             {
                                                 playlistsDifferent = true;
                                             }
