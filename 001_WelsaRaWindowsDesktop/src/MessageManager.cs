@@ -50,7 +50,7 @@ namespace WelsaRa.WindowsDesktop
             public string AccessToken { get; set; }
             public string DeviceID { get; set; }
             public string SessionToken { get; set; }
-            public YesNo OptInt { get; set; }
+            public YesNo OptIn { get; set; }
         }
 
         private List<KeyValuePair<AuthEvent, AuthInfo>> m_authEvents = new List<KeyValuePair<AuthEvent, AuthInfo>>();
@@ -176,7 +176,7 @@ namespace WelsaRa.WindowsDesktop
             AuthInfo authInfo = new AuthInfo();
             authInfo.FacebookID = newSubscriberInfo.FacebookID;
             authInfo.AccessToken = newSubscriberInfo.AccessToken;
-            authInfo.OptInt = newSubscriberInfo.OptIn;
+            authInfo.OptIn = newSubscriberInfo.OptIn;
 
             if (m_deviceID != string.Empty)
             {
@@ -199,7 +199,7 @@ namespace WelsaRa.WindowsDesktop
             authInfo.DeviceID = m_deviceID;
             authInfo.FacebookID = facebookID;
             authInfo.AccessToken = accessToken;
-            authInfo.OptInt = optIn;
+            authInfo.OptIn = optIn;
 
             if (m_deviceID != string.Empty)
             {
@@ -216,7 +216,7 @@ namespace WelsaRa.WindowsDesktop
             AuthInfo authInfo = new AuthInfo();
             authInfo.AccessToken = accessToken;
             authInfo.FacebookID = facebookID;
-            authInfo.OptInt = optIn;
+            authInfo.OptIn = optIn;
             AddAuthEvent(AddNewDevice, authInfo);
         }
 
@@ -286,7 +286,7 @@ namespace WelsaRa.WindowsDesktop
             }
             else
             {
-                AddNewDevice(authInfo.FacebookID, authInfo.AccessToken, authInfo.OptInt);
+                AddNewDevice(authInfo.FacebookID, authInfo.AccessToken, authInfo.OptIn);
             }
         }
 
@@ -303,7 +303,7 @@ namespace WelsaRa.WindowsDesktop
             item.DeviceType = string.Format("Windows-{0}-{1}", Environment.OSVersion.Platform, Environment.OSVersion.Version);
             item.Language = System.Threading.Thread.CurrentThread.CurrentCulture.ThreeLetterWindowsLanguageName;
             SetAuthenticationResponseQueue(item);
-            item.OptIn = authInfo.OptInt;
+            item.OptIn = authInfo.OptIn;
             StartAuthenticationTimer();
             SendAuthenticationMessage(item);
         }
@@ -319,7 +319,7 @@ namespace WelsaRa.WindowsDesktop
             m_authenticated = false;
         }
 
-        private void SeletePlaylist(string playlistName, string playlistID)
+        private void SelectPlaylist(string playlistName, string playlistID)
         {
             ServerRequestItem item = new ServerRequestItem();
             item.ServerRequestType = ServerRequestType.updatePreferencesRequest;
@@ -764,7 +764,7 @@ namespace WelsaRa.WindowsDesktop
             ServerResponseItem item = new ServerResponseItem();
 
             message.PlaylistAndID.ForEach(playlist => 
-            { SeletePlaylist(playlist.Key, playlist.Value); });
+            { SelectPlaylist(playlist.Key, playlist.Value); });
 
             item.ServerResponseType = ServerResponseType.receiptOK;
             return item;
@@ -915,13 +915,13 @@ namespace WelsaRa.WindowsDesktop
                 if (!iTunesFileInfo.Exists)
                 {
                     iTunesPath = string.Empty;
-                    OpenFileDialog openFileDialog1 = new OpenFileDialog();
-                    openFileDialog1.Filter = "iTunes Music Library|iTunes*Library.xml";
-                    openFileDialog1.Title = "iTunes Library Browser";
+                    OpenFileDialog openFileDialog = new OpenFileDialog();
+                    openFileDialog.Filter = "iTunes Music Library|iTunes*Library.xml";
+                    openFileDialog.Title = "iTunes Library Browser";
 
-                    if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        iTunesPath = openFileDialog1.FileName;
+                        iTunesPath = openFileDialog.FileName;
                     }
                 }
             }

@@ -32,8 +32,8 @@ namespace WelsaRa.WindowsDesktop
         protected override ServerResponseItem StartWork()
         {
             ServerResponseItem serverResponseItem = null;
-            string encodedFilePath = Utility.DecodeFilePath(DeviceControlItem.FilePath.ToString());
-            FileInfo file = new FileInfo(encodedFilePath);
+            string filePath = Utility.DecodeFilePath(DeviceControlItem.FilePath.ToString());
+            FileInfo file = new FileInfo(filePath);
             if (file.Exists)
             {
                 m_request = new ObjectAddRequest(DeviceControlItem.S3Bucket, DeviceControlItem.S3Key);
@@ -57,7 +57,7 @@ namespace WelsaRa.WindowsDesktop
                     serverResponseItem.ServerResponseType = ServerResponseType.uploadResponse;
                     serverResponseItem.UploadStatus = UploadStatus.failed;
                     serverResponseItem.TransactionID = DeviceControlItem.TransactionID;
-                    serverResponseItem.FilePath = DeviceControlItem.FilePath; ;
+                    serverResponseItem.FilePath = DeviceControlItem.FilePath;
                 }
 
             }

@@ -141,7 +141,7 @@ namespace WelsaRa.WindowsDesktop
             }
             catch (Amazon.SQS.AmazonSQSException)
             {
-                ShowBallonTip("Music ValviRio must have an internet connection to run.", "No internet connection");
+                ShowBalloonTip("Music ValviRio must have an internet connection to run.", "No internet connection");
 
                 // Holds the thread so the balloon stays visible for a while before the icon is
                 // disposed in Quit.
@@ -336,7 +336,7 @@ namespace WelsaRa.WindowsDesktop
             }
         }
 
-        private void ShowBallonTip(string text, string title)
+        private void ShowBalloonTip(string text, string title)
         {
             if (title != string.Empty)
             {
@@ -353,10 +353,10 @@ namespace WelsaRa.WindowsDesktop
         /// <summary>
         /// Subscribes a handler that unsubscribes itself on the first icon click after the balloon.
         /// </summary>
-        private void ShowVerifyEmailBallonTip(string text)
+        private void ShowVerifyEmailBalloonTip(string text)
         {
             m_notificationIcon.Click += new System.EventHandler(m_notificationIcon_Click);
-            ShowBallonTip(text, "Uh Oh");
+            ShowBalloonTip(text, "Uh Oh");
         }
 
         void m_notificationIcon_Click(object sender, System.EventArgs e)
@@ -394,13 +394,13 @@ namespace WelsaRa.WindowsDesktop
                 if (m_messageManager != null && Network.HasInternetConnection())
                 {
                     UpdateNotificationStatus("Signing In", false, false);
-                    ShowBallonTip("Signing In", "Signing In");
+                    ShowBalloonTip("Signing In", "Signing In");
                     m_messageManager.Authenticate(loginInfo.FacebookID, loginInfo.AccessToken, YesNo.no);
                 }
                 else
                 {
                     UpdateNotificationStatus("Music ValviRio: No Internet Connection", false, false);
-                    ShowBallonTip("Sorry, Music ValviRio cannot connect to the internet.", "No Internet");
+                    ShowBalloonTip("Sorry, Music ValviRio cannot connect to the internet.", "No Internet");
                     m_sqsError = true;
                 }
             }
@@ -416,14 +416,14 @@ namespace WelsaRa.WindowsDesktop
             // CheckForUpdates blocks this handler until the updater exits.
             if (CheckForUpdates(false))
             {
-                ShowBallonTip("Updates available!\n Please install the updates.\nMusic ValviRio will exit so you can get the latest version.", "Updates");
+                ShowBalloonTip("Updates available!\n Please install the updates.\nMusic ValviRio will exit so you can get the latest version.", "Updates");
                 System.Threading.Thread.Sleep(5000);
                 Quit();
                 Stop();
             }
             else
             {
-                ShowBallonTip("No updates available.\nPlease check again later.", "Updates");
+                ShowBalloonTip("No updates available.\nPlease check again later.", "Updates");
             }
         }
 
@@ -507,14 +507,14 @@ namespace WelsaRa.WindowsDesktop
                     // amazonSQSError and serviceConnectionFailed also set the SQS flag for a 30
                     // second wait.
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
-                    ShowBallonTip("Music ValviRio encountered an error and must reconnect.", "Uh oh");
+                    ShowBalloonTip("Music ValviRio encountered an error and must reconnect.", "Uh oh");
                     m_restartMessageManager = true;
                     UpdateIconAsError();
                     break;
                 case (MessageManagerNotificationType.amazonSQSError):
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
-                    ShowBallonTip("Music ValviRio services could not be reached.\n Waiting 30 seconds then trying again.", "Uh oh");
+                    ShowBalloonTip("Music ValviRio services could not be reached.\n Waiting 30 seconds then trying again.", "Uh oh");
                     m_sqsError = true;
                     m_restartMessageManager = true;
                     UpdateIconAsError();
@@ -543,7 +543,7 @@ namespace WelsaRa.WindowsDesktop
                     // The tooltip holds at most 63 characters; the balloon below asks the rest.
                     UpdateNotificationStatus("Music ValviRio: Can't find your iTunes Library.", false, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
-                    ShowBallonTip("Can't find your iTunes Music Library.  Do you have iTunes installed?", "Uh oh");
+                    ShowBalloonTip("Can't find your iTunes Music Library.  Do you have iTunes installed?", "Uh oh");
                     // A missing library clears both restart flags, since reconnecting would not
                     // find a library either.
                     m_sqsError = false;
@@ -553,7 +553,7 @@ namespace WelsaRa.WindowsDesktop
                 case (MessageManagerNotificationType.serviceConnectionFailed):
                     UpdateNotificationStatus("Music ValviRio: Service is currently Unavailable. Please wait.", false, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
-                    ShowBallonTip("Cannot connect to ValviRio services.  Waiting 30 seconds then trying again.", "Uh oh");
+                    ShowBalloonTip("Cannot connect to ValviRio services.  Waiting 30 seconds then trying again.", "Uh oh");
                     m_sqsError = true;
                     m_restartMessageManager = true;
                     UpdateIconAsError();
@@ -571,7 +571,7 @@ namespace WelsaRa.WindowsDesktop
 
                 case AuthenticationResponseType.requestFailed:
                     UpdateNotificationStatus(false);
-                    ShowBallonTip(message.AuthenticationFailureMessage, "Uh Oh");
+                    ShowBalloonTip(message.AuthenticationFailureMessage, "Uh Oh");
                     break;
 
                 default:
@@ -593,13 +593,13 @@ namespace WelsaRa.WindowsDesktop
                     WriteLoginFile(m_facebookID, m_accessToken, true);
                     UpdateNotificationStatus("Signed In", true, false);
                     UpdateIcon();
-                    ShowBallonTip("You are signed into Music ValviRio.", "Signed In");
+                    ShowBalloonTip("You are signed into Music ValviRio.", "Signed In");
                     break;
 
                 case ClientAuthenticationType.newUser:
                     WriteLoginFile(m_facebookID, m_accessToken, true);
                     m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Info;
-                    ShowBallonTip("Welcome to Music ValviRio.", "Welcome");
+                    ShowBalloonTip("Welcome to Music ValviRio.", "Welcome");
                     UpdateNotificationStatus("Signing In", false, false);
                     UpdateIcon();
                     break;
@@ -904,7 +904,7 @@ namespace WelsaRa.WindowsDesktop
             m_notificationIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
 
             UpdateNotificationStatus("Music ValviRio: Network down.  Please wait.", false, true);
-            ShowBallonTip("Music ValviRio cannot connect to the Internet", "Uh oh");
+            ShowBalloonTip("Music ValviRio cannot connect to the Internet", "Uh oh");
             m_networkDown = true;
             m_restartMessageManager = true;
             UpdateIconAsError();
