@@ -102,7 +102,7 @@ namespace WelsaRa.WindowsDesktop
         protected void CreateWorkerThreads()
         {
             m_fileUploadWorker = new WorkerPool<ServerResponseItem>(10, true, "FileUpload");
-            m_fileDownloadWorker = new WorkerPool<ServerResponseItem>(3, true, "FileDownload");
+            m_fileDownloadWorker = new WorkerPool<ServerResponseItem>(Constants.MAX_DOWNLOAD_POOL_SIZE, true, "FileDownload");
         }
 
         #region Constructors
@@ -131,7 +131,7 @@ namespace WelsaRa.WindowsDesktop
 
             m_uploadTimer.AutoReset = true;
             m_uploadTimer.Elapsed += new System.Timers.ElapsedEventHandler(m_uploadTimer_Elapsed);
-            m_uploadTimer.Interval = 10000;
+            m_uploadTimer.Interval = Constants.UPLOAD_BANDWIDTH_TIMER * 1000;
 
             DeviceProfileItem deviceProfile =  LoadDeviceProfile();
 
@@ -276,7 +276,7 @@ namespace WelsaRa.WindowsDesktop
                 item.DeviceID = m_deviceID;
                 item.FacebookID = authInfo.FacebookID;
                 item.AccessToken = authInfo.AccessToken;
-                item.Version = "2.0.000";
+                item.Version = Constants.VERSION_NUMBER;
                 item.DeviceSignature = m_deviceSignature;
                 item.IPAddress = Utility.GetExternalIP();
                 m_facebookID = authInfo.FacebookID;
@@ -334,21 +334,21 @@ namespace WelsaRa.WindowsDesktop
 
             long bytesUploadedIn10Seconds = (bytesUploaded + m_completedUploadBytes) - m_uploadedBytes;
 
-            bytesUploadedIn10Seconds = bytesUploadedIn10Seconds / 10;
+            bytesUploadedIn10Seconds = bytesUploadedIn10Seconds / Constants.UPLOAD_BANDWIDTH_TIMER;
 
             m_completedUploadBytes = 0;
 
             if (bytesUploadedIn10Seconds > 0)
             {
-                if (bytesUploadedIn10Seconds > 156000)
+                if (bytesUploadedIn10Seconds > Constants.UPLOAD_BANDWIDTH_UPPER_MAX)
                 {
                     if (m_uploadDelay > 0)
                     {
                         m_uploadDelay = m_uploadDelay * 2;
 
-                        if (m_uploadDelay > 250)
+                        if (m_uploadDelay > Constants.MAX_UPLOAD_DELAY)
                         {
-                            m_uploadDelay = 250;
+                            m_uploadDelay = Constants.MAX_UPLOAD_DELAY;
                         }
                     }
                     else
@@ -356,16 +356,16 @@ namespace WelsaRa.WindowsDesktop
                         m_uploadDelay = m_uploadDelayIncrement * 2;
                     }
                 }
-                else if (bytesUploadedIn10Seconds > 128000)
+                else if (bytesUploadedIn10Seconds > Constants.UPLOAD_BANDWIDTH_UPPER)
                 {
                     m_uploadDelay = m_uploadDelay + m_uploadDelayIncrement;
 
-                    if (m_uploadDelay > 250)
+                    if (m_uploadDelay > Constants.MAX_UPLOAD_DELAY)
                     {
-                        m_uploadDelay = 250;
+                        m_uploadDelay = Constants.MAX_UPLOAD_DELAY;
                     }
                 }
-                else if (bytesUploadedIn10Seconds < 15360 && m_uploadDelay > 0)
+                else if (bytesUploadedIn10Seconds < Constants.UPLOAD_BANDWIDTH_LOWER_MIN && m_uploadDelay > 0)
                 {
                     if (m_uploadDelay <= m_uploadDelayIncrement)
                     {
@@ -376,7 +376,7 @@ namespace WelsaRa.WindowsDesktop
                         m_uploadDelay = 0;
                     }
                 }
-                else if (bytesUploadedIn10Seconds < 51200 && m_uploadDelay > 0)
+                else if (bytesUploadedIn10Seconds < Constants.UPLOAD_BANDWIDTH_LOWER && m_uploadDelay > 0)
                 {
                     if (m_uploadDelay > m_uploadDelayIncrement)
                     {
@@ -496,7 +496,7 @@ namespace WelsaRa.WindowsDesktop
                 {
                     if (!message.FileMD5.Equals(response.FileMD5))
                     {
-                        if (m_activeUploadRequests < 10)
+                        if (m_activeUploadRequests < Constants.MAX_FILE_UPLOAD_REQUESTS)
                         {
                             if (!AddUploadFile(message))
                             {
@@ -985,7 +985,7 @@ namespace WelsaRa.WindowsDesktop
                 m_authenticationTimer.Stop();
             }
 
-            m_authenticationTimer.Interval = 30000;
+            m_authenticationTimer.Interval = Constants.AUTHENTICATION_TIMER * 1000;
             m_authenticationTimer.Start();
         }
 
@@ -1217,7 +1217,7 @@ namespace WelsaRa.WindowsDesktop
         {
             if (m_deviceControlQueue != null)
             {
-                if (m_pollsWithoutMessages < 20)
+                if (m_pollsWithoutMessages < Constants.MAX_EMPTY_QUEUE_POLLS)
                 {
                     List<DeviceControlItem> messages = m_deviceControlQueue.GetMessages();
 
@@ -1248,7 +1248,7 @@ namespace WelsaRa.WindowsDesktop
                 {
                     if (!m_deviceControlTimer.Enabled)
                     {
-                        m_deviceControlTimer.Interval = 60000;
+                        m_deviceControlTimer.Interval = Constants.POLL_BACKOFF_INTERVAL * 1000;
                         m_deviceControlTimer.Start();
                     }
                 }
