@@ -486,11 +486,10 @@ namespace WelsaRa.Common
 				List<int> value = (List<int>)info.GetValue(item, null);
 				if (value != null)
 				{
-					foreach (int more in value)    // Iterates through a collection.
+					foreach (int number in value)    // Iterates through a collection.
 					{
-						int i = more;
-						if (i != Int32.MinValue)
-							returnValue.Add(i.ToString());
+						if (number != Int32.MinValue)
+							returnValue.Add(number.ToString());
 					}
 				}
 			}
@@ -540,9 +539,8 @@ namespace WelsaRa.Common
 				HashSet<string> sdbAttributes = (HashSet<string>)info.GetValue(item, null);
 				if (sdbAttributes != null)
 				{
-					foreach (String more in sdbAttributes)    // Iterates through a collection.
+					foreach (String str in sdbAttributes)    // Iterates through a collection.
 					{
-						string str = more as String;
 						if ((str != null) && (str != string.Empty) && !str.Equals(""))
 							returnValue.Add(str);
 					}
@@ -1068,13 +1066,11 @@ namespace WelsaRa.Common
 			if (value.StartsWith("\"") && value.EndsWith("\""))
 			{
 				// Just drop the quotes, they are handled later
-				var returnValue = value.Replace("\"\"", "\"");
-				return returnValue;
+				return value.Replace("\"\"", "\"");
 			}
 			else
 			{
-				var returnValue = value.Replace("\"\"", "\"").Replace("\\,", ",").Replace("\\\\", "\\");
-				return returnValue;
+				return value.Replace("\"\"", "\"").Replace("\\,", ",").Replace("\\\\", "\\");
 			}
 		}
 		#endregion

@@ -145,13 +145,11 @@ namespace WelsaRa.Common
                 int portion = value.Length - i;
                 if (portion >= ChunkLength)
                 {
-                    KeyValuePair<int, string> temp = new KeyValuePair<int, string>(i, value.Substring(i, ChunkLength));
-                    m_welsaRaString.Add(temp);
+                    m_welsaRaString.Add(new KeyValuePair<int, string>(i, value.Substring(i, ChunkLength)));
                 }
                 else
                 {
-                    KeyValuePair<int, string> temp = new KeyValuePair<int, string>(i, value.Substring(i, portion));
-                    m_welsaRaString.Add(temp);
+                    m_welsaRaString.Add(new KeyValuePair<int, string>(i, value.Substring(i, portion)));
                 }
             }
         }
@@ -174,8 +172,7 @@ namespace WelsaRa.Common
         /// </summary>
         public void Construct(int index, string substring)
         {
-            KeyValuePair<int, string> kvp = new KeyValuePair<int, string>(index, substring);
-            m_welsaRaString.Add(kvp);
+            m_welsaRaString.Add(new KeyValuePair<int, string>(index, substring));
         }
 
         /// <summary>

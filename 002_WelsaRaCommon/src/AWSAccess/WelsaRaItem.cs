@@ -114,7 +114,7 @@ namespace WelsaRa.Common.AWSAccess
                 }
                 else if (myPropertInfo.PropertyType == typeof(long))
                 {
-                    myPropertInfo.SetValue(this, (long)long.MinValue, null);
+                    myPropertInfo.SetValue(this, long.MinValue, null);
                 }
                 else if (myPropertInfo.PropertyType == typeof(DateTime))
                 {

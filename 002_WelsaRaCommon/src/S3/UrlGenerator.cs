@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Web;
 using WelsaRa.Common.AWSAccess;
 
@@ -24,7 +23,6 @@ namespace WelsaRa.Common.S3
 
 			m_generator.ExpiresIn = expiresIn*1000;
 			m_generator.CallingFormat = com.amazon.s3.CallingFormat.SUBDOMAIN;
-			SortedList headers = new SortedList();
 			url = m_generator.get("welsara-files", itemKey, null);
 
 			return HttpUtility.UrlEncode(url);

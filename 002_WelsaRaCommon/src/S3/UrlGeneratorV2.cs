@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Web;
 using WelsaRa.Common.AWSAccess;
 
@@ -25,7 +24,6 @@ namespace WelsaRa.Common.S3
 
 			m_generator.ExpiresIn = expiresIn * 1000;
 			m_generator.CallingFormat = com.amazon.s3.CallingFormat.SUBDOMAIN;
-			SortedList headers = new SortedList();
 			url = m_generator.get(BUCKET, itemKey, null);
 
 			return HttpUtility.UrlEncode(url);
@@ -37,7 +35,6 @@ namespace WelsaRa.Common.S3
 
             m_generator.ExpiresIn = expiresIn * 1000;
             m_generator.CallingFormat = com.amazon.s3.CallingFormat.SUBDOMAIN;
-            SortedList headers = new SortedList();
             url = m_generator.get(bucket, key, null);
 
             return HttpUtility.UrlEncode(url);

@@ -138,7 +138,7 @@ namespace WelsaRa.Common.SDB
                     //
                     // If responses is the same object as response, don't add
                     //
-                    if (!addBoxUsageFromResponse && ((object)responses != (object)response))
+                    if (!addBoxUsageFromResponse && (responses != response))
                     {
                         // Box usage arrives as text and is summed numerically, e.g. "0.0000219" +
                         // "0.0000137" gives 0.0000356.

@@ -49,7 +49,7 @@ namespace WelsaRa.Common.SDB
                     {
                         DateTime endTime = DateTime.Now;
 
-                        MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, (double)(m_totalMachineTime + (double)Double.Parse(response.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture)), (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, response.NextTokenCount);
+                        MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, m_totalMachineTime + Double.Parse(response.ResponseMetadata.BoxUsage, CultureInfo.InvariantCulture), (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, response.NextTokenCount);
                     }
                 }
 
@@ -76,7 +76,7 @@ namespace WelsaRa.Common.SDB
                 {
                     DateTime endTime = DateTime.Now;
 
-                    MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, (double)m_totalMachineTime, (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, 0);
+                    MachineTimeCalculator.GetInstance().AddMachineTime(m_domainName, m_operationName, m_totalMachineTime, (int)((endTime - m_queryStartTime).TotalMilliseconds), (int)((endTime - GetTimeWhenAdded()).TotalMilliseconds), m_retries, 0);
                 }
             }
             catch (Exception e)

@@ -1935,8 +1935,6 @@ namespace WelsaRa.Common.SDB
         private Int32 GlueCountResults(Dictionary<Int32, Response> selectResults)
         {
             Int32 count = 0;
-            List<TItem> items = new List<TItem>();
-            // items is not used; only the count is returned.
             foreach (var response in selectResults)
             {
                 // A work item whose response is null or not a SelectResponse adds nothing to the

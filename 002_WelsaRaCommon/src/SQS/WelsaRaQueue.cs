@@ -97,10 +97,10 @@ namespace WelsaRa.Common.SQS
 			List<TItem> messages = new List<TItem>();
 			ReceiveMessageRequest sqsRequest = new ReceiveMessageRequest();
 			sqsRequest.QueueName = m_queueName;
-			sqsRequest.MaxNumberOfMessages = (decimal)MaxMessages;
+			sqsRequest.MaxNumberOfMessages = MaxMessages;
 			// The receive timeout is twice Visibility; with the default 3600 that hides each
 			// message for 7200 seconds.
-			sqsRequest.VisibilityTimeout = (decimal)(Visibility * 2);
+			sqsRequest.VisibilityTimeout = Visibility * 2;
 			Message currentMessage = null;
 
 			try
@@ -405,7 +405,7 @@ namespace WelsaRa.Common.SQS
 			{
 				CreateQueueRequest request = new CreateQueueRequest();
 				request.QueueName = m_queueName;
-				request.DefaultVisibilityTimeout = (decimal)Visibility;
+				request.DefaultVisibilityTimeout = Visibility;
 
 				CreateQueueResponse createQueueResponse = m_sqsClient.CreateQueue(request);
 

@@ -177,14 +177,12 @@ namespace WelsaRa.Common.Utilities
         
         public static string UrlEncode(string url)
         {
-            var encodedString = System.Web.HttpUtility.UrlEncode(url);
-            return encodedString;
+            return System.Web.HttpUtility.UrlEncode(url);
         }
 
         public static string UrlDecode(string encodedUrl)
         {
-            var decodedString = System.Web.HttpUtility.UrlDecode(encodedUrl);
-            return decodedString;
+            return System.Web.HttpUtility.UrlDecode(encodedUrl);
         }
 
         public static string EncodeFilePath(string filePath)
