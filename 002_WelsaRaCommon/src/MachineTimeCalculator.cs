@@ -78,8 +78,8 @@ namespace WelsaRa.Common
 					UpdateMachineTime(machineTime,operation,machineTimeMS,workAddedTime,queryTime,retries,nextTokenCount);
 				
 					// App
-					string k= Process.GetCurrentProcess().ProcessName;
-					machineTime=GetMachineTime(k);
+					string processName= Process.GetCurrentProcess().ProcessName;
+					machineTime=GetMachineTime(processName);
 					UpdateMachineTime(machineTime,operation,machineTimeMS,workAddedTime,queryTime,retries,nextTokenCount);
 				
 					// All operations

@@ -214,43 +214,43 @@ namespace WelsaRa.Common
 				else if (info.PropertyType == m_welsaRaString)
 				{
 					// It's an array of strings keyed by an index
-					WelsaRaString mBase = (WelsaRaString)info.GetValue(item, null);
+					WelsaRaString welsaRaString = (WelsaRaString)info.GetValue(item, null);
 					// Pairs travel as "key|value". Only the first two segments are used, so
 					// anything after a second '|' is dropped.
 					String[] pair = value.Split('|');
 					if (pair.Length > 1)
-						mBase.Construct(Int32.Parse(pair[0]), pair[1]);
+						welsaRaString.Construct(Int32.Parse(pair[0]), pair[1]);
 					else if (!string.IsNullOrEmpty(value))
-						mBase.Convert(value);
+						welsaRaString.Convert(value);
 				}
 				else if (info.PropertyType == m_listStringAndString)
 				{
-					List<KeyValuePair<string, string>> listOfMBase = (List<KeyValuePair<string, string>>)info.GetValue(item, null);
-					if (listOfMBase == null)
+					List<KeyValuePair<string, string>> pairs = (List<KeyValuePair<string, string>>)info.GetValue(item, null);
+					if (pairs == null)
 					{
-						listOfMBase = new List<KeyValuePair<string, string>>();
-						info.SetValue(item, listOfMBase, null);
+						pairs = new List<KeyValuePair<string, string>>();
+						info.SetValue(item, pairs, null);
 					}
 
 					// It's an list of strings paired with strings
 					string[] pair = value.Split('|');
 					// A value with no '|' adds nothing to these pair lists.
 					if (pair.Length > 1)
-						listOfMBase.Add(new KeyValuePair<string, string>(pair[0], pair[1]));
+						pairs.Add(new KeyValuePair<string, string>(pair[0], pair[1]));
 				}
 				else if (info.PropertyType == m_listStringAndInt)
 				{
-					List<KeyValuePair<string, int>> listOfMBase = (List<KeyValuePair<string, int>>)info.GetValue(item, null);
-					if (listOfMBase == null)
+					List<KeyValuePair<string, int>> pairs = (List<KeyValuePair<string, int>>)info.GetValue(item, null);
+					if (pairs == null)
 					{
-						listOfMBase = new List<KeyValuePair<string, int>>();
-						info.SetValue(item, listOfMBase, null);
+						pairs = new List<KeyValuePair<string, int>>();
+						info.SetValue(item, pairs, null);
 					}
 
 					// It's an list of strings paired with ints
 					string[] pair = value.Split('|');
 					if (pair.Length > 1)
-						listOfMBase.Add(new KeyValuePair<string, int>(pair[0], Convert.ToInt32(pair[1])));
+						pairs.Add(new KeyValuePair<string, int>(pair[0], Convert.ToInt32(pair[1])));
 				}
 				else if (info.PropertyType == m_listIntAndInt)
 				{
@@ -411,10 +411,10 @@ namespace WelsaRa.Common
 			else if (info.PropertyType == m_welsaRaString)
 			{
 				// It's an array of strings keyed by an index
-				WelsaRaString mBase = (WelsaRaString)info.GetValue(item, null);
-				if (!mBase.IsNullOrEmpty())
+				WelsaRaString welsaRaString = (WelsaRaString)info.GetValue(item, null);
+				if (!welsaRaString.IsNullOrEmpty())
 				{
-					List<string> temp = mBase.ToKeyValuePairs();
+					List<string> temp = welsaRaString.ToKeyValuePairs();
 					temp.ForEach(delegate (String value) { returnValue.Add(value); });
 				}
 			}

@@ -5,7 +5,7 @@ namespace WelsaRa.Common
 {
     public abstract partial class WorkPackage<T>
     {
-        private DateTime AddedTime;
+        private DateTime m_addedTime;
 
         public int WorkID { get; internal set; }
 
@@ -15,7 +15,7 @@ namespace WelsaRa.Common
 
         public DateTime GetTimeWhenAdded()
         {
-            return AddedTime;
+            return m_addedTime;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace WelsaRa.Common
 
         internal void WorkAdded()
         {
-            AddedTime = DateTime.Now;
+            m_addedTime = DateTime.Now;
         }
 
         public virtual void Stop()

@@ -100,21 +100,21 @@ namespace WelsaRa.Common
         /// <param name="workID"></param>
         public void WaitForWork(int workID)
         {
-            Semaphore sl = null;
+            Semaphore sync = null;
             // find the sync lock for the work
             lock(m_syncLock)
             {
                 // A missing entry means the work has already finished, was added without a
                 // semaphore, or the map was cleared. In each case the call returns without
                 // blocking.
-                m_syncLocks.TryGetValue(workID, out sl);
+                m_syncLocks.TryGetValue(workID, out sync);
             }
 
-            if(sl != null)
+            if(sync != null)
             {
                 // The semaphore starts at 0 with a maximum of 1 and is released once, so only one
                 // caller can wait on a given work ID.
-                sl.WaitOne();
+                sync.WaitOne();
             }
         }
         /// <summary>

@@ -93,41 +93,41 @@ namespace WelsaRa.Common.AWSAccess
         /// </summary>
         private void SetPropertyDefaultValues()
         {
-            PropertyInfo[] myProperties = this.GetType().GetProperties();
-            foreach (PropertyInfo myPropertInfo in myProperties)
+            PropertyInfo[] properties = this.GetType().GetProperties();
+            foreach (PropertyInfo propertyInfo in properties)
             {
                 // Only exact type matches are handled; nullable, bool and other property types
                 // keep their CLR defaults.
-                if (myPropertInfo.PropertyType == typeof(string))
+                if (propertyInfo.PropertyType == typeof(string))
                 {
-                    myPropertInfo.SetValue(this, string.Empty, null);
+                    propertyInfo.SetValue(this, string.Empty, null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(int))
+                else if (propertyInfo.PropertyType == typeof(int))
                 {
                     // Signed numeric and date properties start at their MinValue, which marks them
                     // as never assigned; uint has no negative range, so it starts at 0.
-                    myPropertInfo.SetValue(this, int.MinValue, null);
+                    propertyInfo.SetValue(this, int.MinValue, null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(uint))
+                else if (propertyInfo.PropertyType == typeof(uint))
                 {
-                    myPropertInfo.SetValue(this, (uint)0, null);
+                    propertyInfo.SetValue(this, (uint)0, null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(long))
+                else if (propertyInfo.PropertyType == typeof(long))
                 {
-                    myPropertInfo.SetValue(this, long.MinValue, null);
+                    propertyInfo.SetValue(this, long.MinValue, null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(DateTime))
+                else if (propertyInfo.PropertyType == typeof(DateTime))
                 {
-                    myPropertInfo.SetValue(this, DateTime.MinValue, null);
+                    propertyInfo.SetValue(this, DateTime.MinValue, null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(WelsaRaString))
+                else if (propertyInfo.PropertyType == typeof(WelsaRaString))
                 {
                     // Each instance gets its own WelsaRaString rather than a shared one.
-                    myPropertInfo.SetValue(this, new WelsaRaString(), null);
+                    propertyInfo.SetValue(this, new WelsaRaString(), null);
                 }
-                else if (myPropertInfo.PropertyType == typeof(double))
+                else if (propertyInfo.PropertyType == typeof(double))
                 {
-                    myPropertInfo.SetValue(this, double.MinValue, null);
+                    propertyInfo.SetValue(this, double.MinValue, null);
                 }
             }
         }

@@ -42,7 +42,7 @@ namespace WelsaRa.Common.SDB
         /// <summary>
         /// This is the maximum number of values per "or" select; see GetItemsContainingRequest.
         /// </summary>
-        private const Int32 MAX_ATTRIBUTS_IN_SELECT = 15;
+        private const Int32 MAX_ATTRIBUTES_IN_SELECT = 15;
 
         private String m_eventSourceName;
 
@@ -1010,7 +1010,7 @@ namespace WelsaRa.Common.SDB
                         List<SelectRequest> requests = GetItemsContainingRequest<TValueType>(GetFullShardedDomainName(domainShard), attributeName, values);
 
                         // It is possible to go over the limit of allowable OR's in a SQL Select for SimpleDB.
-                        // This will cause SimpleDB to throw an exception, we break up requests into at most "MAX_ATTRIBUTS_IN_SELECT" parameter calls per request
+                        // This will cause SimpleDB to throw an exception, we break up requests into at most "MAX_ATTRIBUTES_IN_SELECT" parameter calls per request
                         requests.ForEach(request =>
                             {
                                 SelectItems selectItem = new SelectItems(m_simpleDBClient, request, DomainName);
@@ -1861,8 +1861,8 @@ namespace WelsaRa.Common.SDB
                 // work list makes GetItem return null.
                 StringBuilder builder = new StringBuilder();
                 builder.Append("ItemName not set, for stacktrace: ");
-                StackTrace t = new StackTrace();
-                StackFrame[] frames = t.GetFrames();
+                StackTrace stackTrace = new StackTrace();
+                StackFrame[] frames = stackTrace.GetFrames();
                 foreach (StackFrame frame in frames)
                 {
                     builder.AppendLine(frame.ToString());
@@ -2372,10 +2372,10 @@ namespace WelsaRa.Common.SDB
                 splitValues.Add(value);
                 count++;
 
-                // Values are cut into groups of MAX_ATTRIBUTS_IN_SELECT (15) so each select has at
+                // Values are cut into groups of MAX_ATTRIBUTES_IN_SELECT (15) so each select has at
                 // most 14 "or" terms. For example, 32 values give three requests of 15, 15 and 2
                 // values, and 30 values give exactly two requests.
-                if (count % MAX_ATTRIBUTS_IN_SELECT == 0)
+                if (count % MAX_ATTRIBUTES_IN_SELECT == 0)
                 {
                     SelectRequest request = new SelectRequest();
                     request.SelectExpression = BuildContainingExpression<TValueType>(domain, attributeName, splitValues);

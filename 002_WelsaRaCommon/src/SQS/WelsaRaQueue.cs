@@ -165,7 +165,7 @@ namespace WelsaRa.Common.SQS
 		/// times, sleeping 500, 1000, 1500 and 2000 ms between tries. The item's Name is set to the
 		/// new message id.
 		/// </summary>
-		private bool AddMessage(TItem item, int retires)
+		private bool AddMessage(TItem item, int retries)
 		{
 			SendMessageRequest sqsRequest = new SendMessageRequest();
             try
@@ -186,20 +186,20 @@ namespace WelsaRa.Common.SQS
             }
             catch (AmazonSQSException ex)
             {
-                LogException(ex, retires, "AddMessage", sqsRequest.MessageBody);
+                LogException(ex, retries, "AddMessage", sqsRequest.MessageBody);
 
-                retires++;
+                retries++;
 
-                if (retires < m_maxRetries)
+                if (retries < m_maxRetries)
                 {
-                    this.BackOff(retires);
+                    this.BackOff(retries);
 
-                    return this.AddMessage(item, retires);
+                    return this.AddMessage(item, retries);
                 }
             }
             catch (Exception e)
             {
-                LogException(e, retires, "AddMessage", sqsRequest.MessageBody);
+                LogException(e, retries, "AddMessage", sqsRequest.MessageBody);
             }
 
 			return false;
@@ -208,7 +208,7 @@ namespace WelsaRa.Common.SQS
 		/// <summary>
 		/// Same retry rule as AddMessage; success means the response carried metadata.
 		/// </summary>
-		private bool DeleteMessage(string receiptHandle, int retires)
+		private bool DeleteMessage(string receiptHandle, int retries)
 		{
 			bool deleted = false;
             try
@@ -224,20 +224,20 @@ namespace WelsaRa.Common.SQS
             }
             catch (AmazonSQSException ex)
             {
-                LogException(ex, retires, "DeleteMessage", m_queueName);
+                LogException(ex, retries, "DeleteMessage", m_queueName);
 
-                retires++;
+                retries++;
 
-                if (retires < m_maxRetries)
+                if (retries < m_maxRetries)
                 {
-                    this.BackOff(retires);
+                    this.BackOff(retries);
 
-                    deleted = this.DeleteMessage(receiptHandle, retires);
+                    deleted = this.DeleteMessage(receiptHandle, retries);
                 }
             }
             catch (Exception e)
             {
-                LogException(e, retires, "DeleteMessage", m_queueName);
+                LogException(e, retries, "DeleteMessage", m_queueName);
             }
 
 			return deleted;

@@ -24,8 +24,8 @@ namespace WelsaRa.Common.Utilities
             var end = list.Count - 1;
             // A new Random per call is seeded from the clock, so calls in quick succession can
             // return the same index.
-            var rado = new Random();
-            var rand = rado.Next(end + 1);
+            var random = new Random();
+            var rand = random.Next(end + 1);
 
             var item = list[rand];
             list.RemoveAt(rand);
@@ -187,17 +187,17 @@ namespace WelsaRa.Common.Utilities
 
         public static string EncodeFilePath(string filePath)
         {
-            var encodedFilePath1 = filePath;
-            encodedFilePath1 = System.Web.HttpUtility.UrlEncode(encodedFilePath1);
+            var encodedFilePath = filePath;
+            encodedFilePath = System.Web.HttpUtility.UrlEncode(encodedFilePath);
 
             //Make the first quote go away
-            encodedFilePath1 = encodedFilePath1.Replace('\'', ' ');
+            encodedFilePath = encodedFilePath.Replace('\'', ' ');
             // This second pass turns the spaces left by quotes into '+' and leaves no spaces, so a
             // space in the final result can only stand for a dot.
-            encodedFilePath1 = System.Web.HttpUtility.UrlEncode(encodedFilePath1);
+            encodedFilePath = System.Web.HttpUtility.UrlEncode(encodedFilePath);
 
-            encodedFilePath1 = encodedFilePath1.Replace('.', ' ');
-            return encodedFilePath1;
+            encodedFilePath = encodedFilePath.Replace('.', ' ');
+            return encodedFilePath;
         }
 
         public static string EncodeFilePath(WelsaRaString filePath)
@@ -210,13 +210,13 @@ namespace WelsaRa.Common.Utilities
             // Undoes EncodeFilePath in exact reverse order, so "a b" decodes to "a.b". Spaces
             // after the first decode come only from quotes, because spaces in the original path
             // were encoded twice.
-            var encodedFilePath1 = filePath.Replace(' ', '.');
-            encodedFilePath1 = System.Web.HttpUtility.UrlDecode(encodedFilePath1);
+            var decodedFilePath = filePath.Replace(' ', '.');
+            decodedFilePath = System.Web.HttpUtility.UrlDecode(decodedFilePath);
 
-            encodedFilePath1 = encodedFilePath1.Replace(' ', '\'');
-            encodedFilePath1 = System.Web.HttpUtility.UrlDecode(encodedFilePath1);
+            decodedFilePath = decodedFilePath.Replace(' ', '\'');
+            decodedFilePath = System.Web.HttpUtility.UrlDecode(decodedFilePath);
 
-            return encodedFilePath1;
+            return decodedFilePath;
         }
 
         public static string DecodeFilePath(WelsaRaString filePath)
@@ -316,11 +316,11 @@ namespace WelsaRa.Common.Utilities
 
         public static ThreeSharpQuery GetThreeSharper(int connectionLimit)
         {
-            var _key = AwsKeys.GetKeys();
+            var keys = AwsKeys.GetKeys();
             var config = new ThreeSharpConfig
                              {
-                                 AwsAccessKeyID = _key.GetAwsKey(),
-                                 AwsSecretAccessKey = _key.GetAwsSecretKey(),
+                                 AwsAccessKeyID = keys.GetAwsKey(),
+                                 AwsSecretAccessKey = keys.GetAwsSecretKey(),
                                  IsSecure = true,
                                  ServiceType = ThreeSharpServiceType.S3,
                                  ConnectionLimit = connectionLimit,
