@@ -1,4 +1,5 @@
 using WelsaRa.Common;
+using WelsaRa.Common.AWSAccess;
 
 using Amazon.SimpleDB;
 using Amazon.SimpleDB.Model;
@@ -27,7 +28,7 @@ namespace WelsaRa.Common.SDB
 
         public void StartWorkPool() //  This sets the SDB work pool size.
         {
-            StartWorkPool(20);
+            StartWorkPool(AWSConstants.THREADS_PER_SERVICE);
         }
 
         public void StartWorkPool(int poolSize)
